@@ -18,11 +18,11 @@ enumerator.Dispose();
 }
 public static DiagramCollection LoadByIds() {
 DiagramCollection diagrams = new DiagramCollection();
-if (Main.ActiveDiagramIds == null) return diagrams;
+if (Main.OpenDiagramIds == null) return diagrams;
 // A null or empty id list returns an empty collection instead of building an IN clause with
 // nothing inside it.
-if (Main.ActiveDiagramIds.ToString() == "") return diagrams;
-SqlQueryResult rst = new SqlQueryResult(string.Format("{0} WHERE Diagram_ID IN ({1})", "SELECT Name AS NM, Diagram_Type AS TP, Diagram_ID AS DID, Package_ID AS PC, StyleEx AS SE, ParentID AS PID, ea_guid AS GID FROM t_diagram d", Main.ActiveDiagramIds));
+if (Main.OpenDiagramIds.ToString() == "") return diagrams;
+SqlQueryResult rst = new SqlQueryResult(string.Format("{0} WHERE Diagram_ID IN ({1})", "SELECT Name AS NM, Diagram_Type AS TP, Diagram_ID AS DID, Package_ID AS PC, StyleEx AS SE, ParentID AS PID, ea_guid AS GID FROM t_diagram d", Main.OpenDiagramIds));
 IEnumerator<StringPairList> enumerator = rst.GetRows();
 try {
 while (enumerator.MoveNext()) {

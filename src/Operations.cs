@@ -1,5 +1,5 @@
 using System;using System.Collections.Generic;using System.Collections.ObjectModel;namespace ModelQueries {
-internal class ConnectorCollection : Collection<Connector2> {
+internal class ConnectorCollection : Collection<ConnectorModel> {
 private const string sqlConnectors = "SELECT c.Name AS NM, c.Connector_Type AS TP, c.Subtype AS SU, c.Connector_ID AS CID, c.ea_guid AS GID, c.Stereotype AS STE, c.Start_Object_ID AS SID, c.End_Object_ID AS EID, c.Direction AS DR, c.PDATA1 AS P1, c.PDATA2 AS P2, c.PtStartY AS SY, c.SourceRole AS RS, c.DestRole AS RT, c.SourceCard AS MS, c.DestCard AS MT, c.SourceAccess AS SS, c.DestAccess AS ST, c.IsBold AS WI, c.LineColor AS CLR FROM t_connector c";
 /// <summary>
 /// An empty where clause loads nothing, so the whole connector table is never read by accident.
@@ -11,14 +11,14 @@ IEnumerator<StringPairList> enumerator = rst.GetRows();
 try {
 while (enumerator.MoveNext()) {
 StringPairList current = enumerator.Current;
-Add(new Connector2(current));
+Add(new ConnectorModel(current));
 }
 } finally {
 enumerator.Dispose();
 }
 }
 }
-public Connector2 FindById(int id) {
+public ConnectorModel FindById(int id) {
 foreach (var connector in this) {
 if (connector.ConnectorId == id) {
 return connector;
@@ -27,7 +27,7 @@ return connector;
 return null;
 }
 }
-internal class OperationCollection : Collection<ClassifierInfo> {
+internal class OperationCollection : Collection<Operation> {
 private const string sqlOperations = "SELECT Name AS NM, Type AS TP, Scope AS SC, Stereotype AS ST, Notes AS NT, OperationID AS OID, Classifier AS CID, Pos AS PO, ea_guid AS GID, Style AS ALI FROM t_operation";
 private readonly EA.Collection eaCollection;
 public OperationCollection(string check) {
@@ -36,7 +36,7 @@ IEnumerator<StringPairList> enumerator = rst.GetRows();
 try {
 while (enumerator.MoveNext()) {
 StringPairList current = enumerator.Current;
-Add(new ClassifierInfo(current));
+Add(new Operation(current));
 }
 } finally {
 enumerator.Dispose();
@@ -65,26 +65,26 @@ rtn.InsertAt(mo.Pos, mo.MethodID);
 }
 return rtn;
 }
-internal ClassifierInfo AddOperation(string name) {
+internal Operation AddOperation(string name) {
 // AddNew only creates the operation; defaults are set on the wrapper with a void return and public
 // scope.
-ClassifierInfo op = new ClassifierInfo(eaCollection.AddNew(name, ""), true);
+Operation op = new Operation(eaCollection.AddNew(name, ""), true);
 op.Notes = "";
 op.ReturnType = "void";
 op.Stereotype = "";
 op.ClassifierId = 0;
-op.Scope = "Public";
+op.Visibility = "Public";
 return op;
 }
 internal void Reload() {
 eaCollection.Refresh();
 }
-internal ClassifierInfo FindByMethodId(int? id) {
+internal Operation FindByMethodId(int? id) {
 if (eaCollection == null) return null;
 // A null id matches no method, so the search is skipped.
 if (id == null) return null;
 foreach (EA.Method mo in eaCollection) {
-if (mo.MethodID == id) return new ClassifierInfo(mo, false);
+if (mo.MethodID == id) return new Operation(mo, false);
 }
 return null;
 }
@@ -101,9 +101,9 @@ mo.Pos = ix;
 // A failed Update is only logged; the loop continues and the cached entry still gets the new
 // index.
 if (!mo.Update()) Logger.WriteError("Operations.ResetPos", mo.GetLastError());
-// The cached ClassifierInfo entries are kept in step with the repository so later reads of
+// The cached Operation entries are kept in step with the repository so later reads of
 // Position match what was saved.
-foreach (ClassifierInfo op in this) {
+foreach (Operation op in this) {
 if (op.OperationId == mo.MethodID) {
 op.Position = ix;
 break;

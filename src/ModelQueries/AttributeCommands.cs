@@ -11,9 +11,9 @@ namespace ModelQueries
         /// </summary>
         public static string CreateOrUpdateAttributes(ModelElement parent, JsonRequest cmd)
         {
-            AttributeQuery adapter = parent.GetAttributes();
+            AttributeCollection adapter = parent.GetAttributes();
             if (adapter == null)
-                return ErrorMessages.FormatError(ErrorMessages.ErrorCode.ElementNotFound);
+                return ErrorMessages.FormatError(ErrorMessages.ErrorCode.InvalidElementId);
 
             ResultReport report = new ResultReport();
             MessageOrder pos = adapter.BuildPositionMap();
@@ -44,13 +44,13 @@ namespace ModelQueries
             return report.ToJson();
         }
 
-        private static void ProcessAttribute(AttributeQuery adapter, JsonItem info, ResultReport report, MessageOrder pos)
+        private static void ProcessAttribute(AttributeCollection adapter, JsonItem info, ResultReport report, MessageOrder pos)
         {
             int? aid = info.GetInt("attributeID");
             string alias = info["name"];
             string typ = info["type"];
 
-            AttributeInfo attribute;
+            AttributeModel attribute;
             // A missing or zero attributeID means create; a name is then required and the type
             // defaults to "int".
             if (aid == null || aid.Value == 0)
@@ -58,33 +58,33 @@ namespace ModelQueries
                 aid = 0;
                 if (string.IsNullOrEmpty(alias))
                 {
-                    report.AddFailureWithCode(alias, ErrorMessages.ErrorCode.AttributeNotFound, aid);
+                    report.AddFailureWithCode(alias, ErrorMessages.ErrorCode.InvalidAttributeId, aid);
                     return;
                 }
                 attribute = adapter.AddAttribute(alias, typ ?? "int");
             }
             else
             {
-                attribute = adapter.FindByAttributeId(aid.Value);
+                attribute = adapter.FindById(aid.Value);
             }
 
-            if (attribute == null || !attribute.IsValid())
+            if (attribute == null || !attribute.IsLinked())
             {
-                report.AddFailureWithCode(alias, ErrorMessages.ErrorCode.AttributeNotFound, aid);
+                report.AddFailureWithCode(alias, ErrorMessages.ErrorCode.InvalidAttributeId, aid);
                 return;
             }
 
             int? tid = info.GetInt("typeElementID");
             // A new type element id fixes both classifier and type name; an unknown id fails the
             // item before anything is saved.
-            if (tid.HasValue && tid.Value != 0 && tid.Value != attribute.ClassifierId)
+            if (tid.HasValue && tid.Value != 0 && tid.Value != attribute.TypeElementId)
             {
                 if (!NameCache.TryGetName(tid.Value, out string typx))
                 {
-                    report.AddFailureWithCode(alias ?? attribute.Name, ErrorMessages.ErrorCode.ElementNotFound, aid);
+                    report.AddFailureWithCode(alias ?? attribute.Name, ErrorMessages.ErrorCode.InvalidElementId, aid);
                     return;
                 }
-                attribute.ClassifierId = tid.Value;
+                attribute.TypeElementId = tid.Value;
                 attribute.Type = typx;
             }
             else
@@ -92,7 +92,7 @@ namespace ModelQueries
                 // An explicit zero clears the classifier link while keeping or replacing the
                 // textual type.
                 if (tid == 0)
-                    attribute.ClassifierId = null;
+                    attribute.TypeElementId = null;
                 attribute.Type = typ ?? attribute.Type;
             }
 
@@ -100,9 +100,9 @@ namespace ModelQueries
             // are updated.
             attribute.Name = alias ?? attribute.Name;
             attribute.Alias = info["alias"] ?? attribute.Alias;
-            attribute.Notes = TextNormalizer.NormalizeNewLines(info["description"]) ?? attribute.Notes;
+            attribute.Description = TextNormalizer.NormalizeNewLines(info["description"]) ?? attribute.Description;
             attribute.Stereotype = info["stereotype"] ?? attribute.Stereotype;
-            attribute.Visibility = VisibilityMapper.ToVisibilityName(info["scope"]) ?? attribute.Visibility;
+            attribute.Scope = VisibilityMapper.ToVisibilityName(info["scope"]) ?? attribute.Scope;
             attribute.InitialValue = info["initialValue"] ?? attribute.InitialValue;
             attribute.Multiplicity = info["multiplicity"] != null ? (new MultiplicityRange(info["multiplicity"])).ToString() : attribute.Multiplicity;
 
@@ -110,11 +110,11 @@ namespace ModelQueries
             // Order -1, or no order on a new attribute, appends after the current highest
             // position, e.g. max 4 gives 5.
             if (order == -1 || (!order.HasValue && aid == 0))
-                attribute.Position = adapter.GetMaxPos() + 1;
+                attribute.Order = adapter.GetMaxPosition() + 1;
             else
-                attribute.Position = order ?? attribute.Position;
+                attribute.Order = order ?? attribute.Order;
 
-            if (!attribute.Save())
+            if (!attribute.SaveChanges())
             {
                 report.AddFailureFromLastError(attribute.Name, attribute.AttributeId);
                 return;
@@ -132,7 +132,7 @@ namespace ModelQueries
             }
 
             // Use centralized style application
-            CommandUtil.ApplyStyleIfNeeded(info, attribute.SetTaggedValue, report, attribute.Name, attribute.AttributeId);
+            CommandUtil.ProcessTaggedValues(info, attribute.ContainsTaggedValue, report, attribute.Name, attribute.AttributeId);
 
             report.AddSuccess(attribute.Name, null, attribute.AttributeId);
         }

@@ -105,7 +105,7 @@ class AttributeModel {
             // new flag stay as they were.
             if (!_attribute.Update()) {
                 Logger.WriteError("Attribute.Update", _attribute.GetLastError());
-                ErrorMessages.SetErrorOrDefault(_attribute.GetLastError(), ErrorMessages.ErrorCode.AttributeUpdateFailed);
+                ErrorMessages.SetErrorOrDefault(_attribute.GetLastError(), ErrorMessages.ErrorCode.UpdateFailed);
                 return false;
             }
             

@@ -64,7 +64,7 @@ namespace ModelQueries
         public static TaggedValue CreateTaggedValue(JsonItem taggedValue)
         {
             var ids = new DelimitedSet("", ',');
-            foreach (var item in taggedValue.GetEntities("ids"))
+            foreach (var item in taggedValue.GetItems("ids"))
             {
                 var obj = GuidLookup.LookupGuid(item["type"], item["id"]);
                 if (obj == "")
@@ -85,7 +85,7 @@ namespace ModelQueries
         public static void ProcessTaggedValues(JsonItem obj, Func<TaggedValue, bool> ignore,
             ResultReport result, string name, int? id)
         {
-            foreach (var current in obj.GetEntities("taggedValues"))
+            foreach (var current in obj.GetItems("taggedValues"))
             {
                 var tv = CreateTaggedValue(current);
                 if (ignore(tv))

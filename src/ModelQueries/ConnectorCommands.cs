@@ -19,13 +19,13 @@ namespace ModelQueries
           case "Connector.Create":
             return Create(request);
           default:
-            return ErrorMessages.FormatError(ErrorMessages.ErrorCode.UnknownCommand);
+            return ErrorMessages.FormatError(ErrorMessages.ErrorCode.ToolNotImplemented);
         }
       }
       catch (System.Exception ex)
       {
         // An exception from either command becomes an error reply instead of leaving Execute.
-        return CommandUtil.CatchError("ConnectorCommands.Execute", cmd, ex);
+        return CommandUtil.PrintError("ConnectorCommands.Execute", cmd, ex);
       }
     }
     /// <summary>
@@ -33,11 +33,11 @@ namespace ModelQueries
     /// </summary>
     private static string Get(JsonRequest request)
     {
-      return CommandUtil.GetEach<Connector2>(request,
+      return CommandUtil.GetEach<ConnectorModel>(request,
           "connectorIDs", "connectors",
-          id => new Connector2(id),
-          element => element.all(),
-          ErrorMessages.ErrorCode.InvalidConnectorID,
+          id => new ConnectorModel(id),
+          element => element.HasConnector(),
+          ErrorMessages.ErrorCode.InvalidConnectorId,
           (element, json) =>
           {
             json.SetValue("properties", element);
@@ -74,19 +74,19 @@ namespace ModelQueries
       int? connectorID = conn.GetInt("connectorID");
       string name = conn["name"];
       string type = conn["type"];
-      JsonItem ideSource = conn.GetElement("sourceEnd");
-      JsonItem ideTarget = conn.GetElement("targetEnd");
+      JsonItem ideSource = conn.GetObject("sourceEnd");
+      JsonItem ideTarget = conn.GetObject("targetEnd");
       string resultName = $"{name} ({type})";
       // A non-zero connectorID updates that connector. A missing or zero ID creates a new one from
       // the source end.
-      Connector2 table = connectorID is int id && id != 0 ? GetInstance(conn, id, resultName, result)
+      ConnectorModel table = connectorID is int id && id != 0 ? GetInstance(conn, id, resultName, result)
         : GetInstance(conn, type, ideSource.GetInt("relatedElementID"), ideTarget.GetInt("relatedElementID"), resultName, result);
       if (table == null)
         return;
       // Messages are refused here even when the ID resolves, and nothing is written to them.
-      if (table.type == "Message")
+      if (table.Type == "Message")
       {
-        result.AddFailureWithCode($"{name} ({table.type})", ErrorMessages.ErrorCode.EANotFound, connectorID);
+        result.AddFailureWithCode($"{name} ({table.Type})", ErrorMessages.ErrorCode.UnsupportedType, connectorID);
         return;
       }
 
@@ -97,41 +97,41 @@ namespace ModelQueries
       StyleMapper.ApplyDiagramStyle(table, conn);
 
       // 保存
-      if (!table.Update())
+      if (!table.Save())
       {
         // This error-fallback call is made with an empty string on both the failure and the
         // success path.
-        table.ErrorFallback("");
+        table.ResolveType("");
         // Style, routing and extra info are only attempted after the main record has saved.
-        result.AddFailureFromLastError(table.name, table.connectorID);
+        result.AddFailureFromLastError(table.Name, table.ConnectorId);
         return;
       }
 
 
       // コネクタ設定の項目
-      if (table.style != null)
-        result.AddFailure($"{table.name} (connector settings)", table.style, table.connectorID);
+      if (table.UpdateError != null)
+        result.AddFailure($"{table.Name} (connector settings)", table.UpdateError, table.ConnectorId);
 
       // スタイル
-      if (!table.SetStyle())
+      if (!table.ApplyPendingStyle())
       {
         // From here on, failures are added to the result without stopping, so one item can report
         // several failures and then a success.
-        result.AddFailureFromLastError($"{table.name} (style)", table.connectorID);
+        result.AddFailureFromLastError($"{table.Name} (style)", table.ConnectorId);
       }
 
       // Routing Style
-      if (!table.SetRoutingStyle(conn["routingStyle"]))
+      if (!table.HasLineStyle(conn["routingStyle"]))
       {
-        result.AddTaggedFailure(table.name, "_lineStyle", table.connectorID);
+        result.AddTaggedFailure(table.Name, "_lineStyle", table.ConnectorId);
       }
 
       // 操作列情報・追加オプション情報
-      CommandUtil.RegisterAddInfo(conn, table.GetOperationSequence, result, table.name, table.connectorID);
+      CommandUtil.ProcessTaggedValues(conn, table.MatchesTaggedValue, result, table.Name, table.ConnectorId);
 
       // 正常終了
-      table.ErrorFallback("");
-      result.AddSuccess(table.name, table.type, table.connectorID);
+      table.ResolveType("");
+      result.AddSuccess(table.Name, table.Type, table.ConnectorId);
     }
     /// <summary>
     /// 既存のコネクタを取得する
@@ -140,18 +140,18 @@ namespace ModelQueries
     /// <param name="resultName">結果にのこすコネクタ情報</param>
     /// <param name="result">結果にのこす情報</param>
     /// <returns>取得できなかったらnullを返す</returns>
-    private static Connector2 GetInstance(JsonItem conn, int connectorID, string resultName, ResultReport result)
+    private static ConnectorModel GetInstance(JsonItem conn, int connectorID, string resultName, ResultReport result)
     {
-      Connector2 table = new Connector2(connectorID);
-      if (!table.all())
+      ConnectorModel table = new ConnectorModel(connectorID);
+      if (!table.HasConnector())
       {
         // An ID that cannot be loaded is reported as not found, and the caller stops on the null.
-        result.AddFailureWithCode(resultName, ErrorMessages.ErrorCode.EANotFound, connectorID);
+        result.AddFailureWithCode(resultName, ErrorMessages.ErrorCode.InvalidConnectorId, connectorID);
         return null;
       }
       // On update the stereotypes are always overwritten with the request value, even when it is
       // absent.
-      table.stereotype = conn["stereotypes"];
+      table.Stereotypes = conn["stereotypes"];
       return table;
     }
     /// <summary>
@@ -163,25 +163,25 @@ namespace ModelQueries
     /// <param name="resultName">結果にのこすコネクタ情報</param>
     /// <param name="result">結果にのこす情報</param>
     /// <returns>生成できなかったらnullを返す</returns>
-    private static Connector2 GetInstance(JsonItem conn, string type, int? sourceEndId, int? targetEndId, string resultName, ResultReport result)
+    private static ConnectorModel GetInstance(JsonItem conn, string type, int? sourceEndId, int? targetEndId, string resultName, ResultReport result)
     {
       ModelElement source = new ModelElement(sourceEndId);
       if (!source.IsValid())
       {
         // The failure is reported with ID 0 because no connector exists yet.
-        result.AddFailureWithCode(resultName, ErrorMessages.ErrorCode.EANotFound, 0);
+        result.AddFailureWithCode(resultName, ErrorMessages.ErrorCode.InvalidElementId, 0);
         return null;
       }
-      Connector2 table = source.CreateConnector(type, targetEndId);
-      if (table == null || !table.all())
+      ConnectorModel table = source.CreateConnector(type, targetEndId);
+      if (table == null || !table.HasConnector())
       {
         result.AddFailureWithCode(resultName, ErrorMessages.ErrorCode.CreateFailed, 0);
         return null;
       }
       // Stereotypes are not applied when the created type already holds a qualified "::" name, or
       // is Include or Extend.
-      if (!table.type.Contains("::") && table.type != "Include" && table.type != "Extend")
-        table.stereotype = conn["stereotypes"];
+      if (!table.Type.Contains("::") && table.Type != "Include" && table.Type != "Extend")
+        table.Stereotypes = conn["stereotypes"];
       return table;
     }
     /// <summary>
@@ -191,24 +191,24 @@ namespace ModelQueries
     /// <param name="conn">コネクタJSON情報</param>
     /// <param name="ideSource">送信元側JSON情報</param>
     /// <param name="ideTarget">受信先側JSON情報</param>
-    private static void SetProperty(Connector2 table, JsonItem conn, JsonItem ideSource, JsonItem ideTarget)
+    private static void SetProperty(ConnectorModel table, JsonItem conn, JsonItem ideSource, JsonItem ideTarget)
     {
       // Direction is always overwritten. A missing request value is passed to the mapper and not
       // kept from the old value.
-      table.direction = DirectionMapper.ToDirectionKeyword(conn["direction"], false);
+      table.Direction = DirectionMapper.ToDirectionKeyword(conn["direction"], false);
       // The class is re-derived after the direction is set, before the other fields are filled in.
-      table.deriveClass();
+      table.SetDirectionFromType();
       // For every field below, a missing value keeps what the connector already has.
-      table.name = conn["name"] ?? table.name;
-      table.description = TextNormalizer.NormalizeNewLines(conn["description"]) ?? table.description;
-      table.sourceEnd.linkId = ideSource.GetInt("relatedElementID") ?? table.sourceEnd.linkId;
-      table.targetEnd.linkId = ideTarget.GetInt("relatedElementID") ?? table.targetEnd.linkId;
-      table.sourceEnd.Name = ideSource.GetString("name") ?? table.sourceEnd.Name;
-      table.targetEnd.Name = ideTarget.GetString("name") ?? table.targetEnd.Name;
-      table.sourceEnd.Multiplicity = ideSource.GetString("multiplicity") ?? table.sourceEnd.Multiplicity;
-      table.targetEnd.Multiplicity = ideTarget.GetString("multiplicity") ?? table.targetEnd.Multiplicity;
-      table.sourceEnd.Scope = VisibilityMapper.ToVisibilityName(ideSource.GetString("scope")) ?? table.sourceEnd.Scope;
-      table.targetEnd.Scope = VisibilityMapper.ToVisibilityName(ideTarget.GetString("scope")) ?? table.targetEnd.Scope;
+      table.Name = conn["name"] ?? table.Name;
+      table.Notes = TextNormalizer.NormalizeNewLines(conn["description"]) ?? table.Notes;
+      table.SourceProperties.ElementId = ideSource.GetInt("relatedElementID") ?? table.SourceProperties.ElementId;
+      table.TargetProperties.ElementId = ideTarget.GetInt("relatedElementID") ?? table.TargetProperties.ElementId;
+      table.SourceProperties.Name = ideSource.GetString("name") ?? table.SourceProperties.Name;
+      table.TargetProperties.Name = ideTarget.GetString("name") ?? table.TargetProperties.Name;
+      table.SourceProperties.Multiplicity = ideSource.GetString("multiplicity") ?? table.SourceProperties.Multiplicity;
+      table.TargetProperties.Multiplicity = ideTarget.GetString("multiplicity") ?? table.TargetProperties.Multiplicity;
+      table.SourceProperties.Scope = VisibilityMapper.ToVisibilityName(ideSource.GetString("scope")) ?? table.SourceProperties.Scope;
+      table.TargetProperties.Scope = VisibilityMapper.ToVisibilityName(ideTarget.GetString("scope")) ?? table.TargetProperties.Scope;
     }
   }
 }

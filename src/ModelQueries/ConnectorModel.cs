@@ -290,7 +290,7 @@ namespace ModelQueries
                     }
                 }
 
-                Initialize(_connector.Direction, _connector.Subtype, _connector[0], _connector[1]);
+                Initialize(_connector.Direction, _connector.Subtype, _connector.MiscData[0], _connector.MiscData[1]);
             }
             catch (Exception e)
             {
@@ -508,7 +508,7 @@ namespace ModelQueries
                 if (_connector.Update() == false)
                 {
                     Logger.WriteError("Connector.Update", _connector.GetLastError());
-                    ErrorMessages.SetErrorOrDefault(_connector.GetLastError(), ErrorCode.ConnectorUpdateFailed);
+                    ErrorMessages.SetErrorOrDefault(_connector.GetLastError(), ErrorMessages.ErrorCode.UpdateFailed);
                     return false;
                 }
 
@@ -584,7 +584,7 @@ namespace ModelQueries
                     // ConnectorId.
                     if (!SqlQueryResult.ExecuteSql($"UPDATE t_connector SET Stereotype = '{Type.ToLower()}' WHERE Connector_ID = {ConnectorId}"))
                     {
-                        ErrorMessages.SetError(ErrorCode.StereotypeUpdateFailed);
+                        ErrorMessages.SetError(ErrorMessages.ErrorCode.UpdateFailed);
                         UpdateError = $"{UpdateError} The stereotype could not be saved. {ErrorMessages.TakeError()}".Trim();
                     }
                 }
@@ -648,7 +648,7 @@ namespace ModelQueries
                 new KeyValuePair<string, string>("EY", "0")
             };
             // All connector styles contain the offset points.
-            string connectorstyle = _connector[4] ?? "";
+            string connectorstyle = _connector.MiscData[4] ?? "";
             string[] stylevalues = connectorstyle.Split(';');
 
             foreach (string value in stylevalues)
@@ -817,11 +817,11 @@ namespace ModelQueries
 
             if (Style.LineColor != null)
             {
-                _connector.Color = Style.LineColor.ToColorValue();
+                _connector.Color = Style.LineColor.ToPacked();
             }
             if (Style.Width != null)
             {
-                _connector.Width = Style.Width.Value;
+                _connector.Width = Style.Width.Width;
             }
         }
 
@@ -832,7 +832,7 @@ namespace ModelQueries
             DiagramInfo diagram = new(_styleDiagramId);
             if (!diagram.HasId())
             {
-                ErrorMessages.SetError(ErrorCode.DiagramNotFound);
+                ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidDiagramId);
                 return false;
             }
             return diagram.ApplyConnectorStyle(this);
@@ -843,7 +843,7 @@ namespace ModelQueries
             if (_connector == null) { return; }
             // When no async flag is given, an empty event is still filled in, defaulting to
             // Synchronous. An async flag of false also gives Synchronous.
-            if (async != null || _connector[0] == "")
+            if (async != null || _connector.MiscData[0] == "")
             {
                 if (async == true)
                 {
@@ -856,7 +856,7 @@ namespace ModelQueries
             }
             // When no value is given, an empty entry resets IsReturn to false. Only the first
             // IsReturn property is changed.
-            if (returnValue != null || _connector[3] == "")
+            if (returnValue != null || _connector.MiscData[3] == "")
             {
                 foreach (EA.Property item in _connector.Properties)
                 {
@@ -866,7 +866,7 @@ namespace ModelQueries
                 }
             }
 
-            if (_connector[2] == "")
+            if (_connector.MiscData[2] == "")
             {
                 // "Create" or "Delete" is usually not parsed in XMI and not mapped responsibely either. Fix and discard the rest.
                 _connector.TransitionAction = "Call";
@@ -891,7 +891,7 @@ namespace ModelQueries
         /// <returns>The value of the parameter, or an empty string if it is not set.</returns>
         private string GetGuardParameter(string key)
         {
-            foreach (string param in _connector![1].Split(';'))
+            foreach (string param in _connector!.MiscData[1].Split(';'))
             {
                 if (!param.Contains("=")) { continue; }
                 if (param.Split('=')[0] != key) { continue; }

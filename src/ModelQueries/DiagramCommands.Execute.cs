@@ -30,7 +30,7 @@ namespace ModelQueries
                     // a diagram exists and is identified 
                     DiagramInfo? retDia = new(cmd.GetInt("diagramID"));
                     if (!retDia.HasId())
-                        return FormatError(DiagramIDNotFound);
+                        return FormatError(InvalidDiagramId);
                     return ExecuteOnValidDiagram(tool, retDia, cmd);
                 }
                 switch (tool)
@@ -38,11 +38,11 @@ namespace ModelQueries
                     case "Diagram.Get": return Get(cmd);
 
                     // Each id in diagramIDs is handled on its own; ids that do not resolve are
-                    // reported with DiagramIDNotFound while the rest still open.
+                    // reported with InvalidDiagramId while the rest still open.
                     case "Diagram.Open": return CommandUtil.ProcessEach(cmd, "diagramIDs",
                         diagramID => new DiagramInfo(diagramID), 
                         dgr => dgr.HasId(),
-                        DiagramIDNotFound,
+                        InvalidDiagramId,
                         (dgr, eb) =>
                         {
                             dgr.Open();
@@ -51,16 +51,16 @@ namespace ModelQueries
                     case "Diagram.Reload": return CommandUtil.ProcessEach(cmd, "diagramIDs",
                         diagramID => new DiagramInfo(diagramID),
                         dgr => dgr.HasId(),
-                        DiagramIDNotFound,
+                        InvalidDiagramId,
                         (dgr, eb) =>
                         {
                             dgr.Reload();
                             eb.AddSuccess(dgr.Name, dgr.Type, dgr.DiagramId);
                         });
                 }
-                return FormatError(ErrorUnknownCommand);
+                return FormatError(ToolNotImplemented);
             }
-            catch (Exception ex) { return CommandUtil.UnexpectedException("DiagramCommands.Execute", tool, ex); }
+            catch (Exception ex) { return CommandUtil.PrintError("DiagramCommands.Execute", tool, ex); }
         }
 
         /// <summary>
@@ -81,15 +81,15 @@ namespace ModelQueries
                     // This check reads Type while the visibility case reads DiagramType; both are
                     // compared to the same literal.
                     if (dia.Type == "Sequence")
-                        return FormatError(WrongConnectorTypeForDia);
+                        return FormatError(DiagramTypeUnsupported);
                     return BendingPoints(dia, cmd);
 
                 case "Diagram.ChangeConnectorsVisibility":
                     if (dia.DiagramType == "Sequence")
-                        return FormatError(WrongConnectorTypeForDia);
+                        return FormatError(DiagramTypeUnsupported);
                     return ChangeConnectorsVisibility(dia, cmd);
             }
-            return FormatError(ErrorUnknownCommand);
+            return FormatError(ToolNotImplemented);
         }
 
         /// <summary>
@@ -106,7 +106,7 @@ namespace ModelQueries
                 DiagramInfo? dia = new DiagramInfo(diagramID);
                 if (!dia.HasId())
                 {
-                    errsJoined.AddFailureWithCode(null, DiagramIDNotFound, diagramID);
+                    errsJoined.AddFailureWithCode(null, InvalidDiagramId, diagramID);
                     continue;
                 }
                 JsonObject b = new();
@@ -133,15 +133,15 @@ namespace ModelQueries
             // The "[image]" prefix marks a base64 payload. A failure returns the error text
             // followed by the exception message.
             try { return "[image]" + dia.GetImageBase64(); }
-            catch (Exception ex) { return $"{FormatError(DiagramIDWithoutImage)}{ex.Message}"; }
+            catch (Exception ex) { return $"{FormatError(ErrorOccurred)}{ex.Message}"; }
         }
 
         private static string SelectElement(in DiagramInfo dia, in int? elementID)
         {
-            if (elementID == null) return FormatError(NoElementOrDia);
+            if (elementID == null) return FormatError(RequiredDataMissing);
             // An empty string means the element is on the diagram.
             if (dia.HasElement(elementID.Value)) return "";
-            return FormatError(ErrorElementID);
+            return FormatError(ElementNotInDiagram);
         }
 
         private static string PlaceElement(in DiagramInfo dia, in JsonRequest cmd)
@@ -218,7 +218,7 @@ namespace ModelQueries
                     errsJoined.AddSuccess(null, null, elementID);
                     continue;
                 }
-                errsJoined.AddFailureWithCode(null, NoElementOrDia, elementID);
+                errsJoined.AddFailureWithCode(null, ElementNotInDiagram, elementID);
             }
             dia.Reload();
             return errsJoined.ToJson();
@@ -226,11 +226,11 @@ namespace ModelQueries
 
         private static string ChangeConnectorsVisibility(in DiagramInfo dia, in JsonRequest cmd)
         {
-            // The value is passed straight to SetLinkHidden as its hide flag; a missing value
-            // rejects the whole call before anything is saved.
-            bool? hide = cmd.GetBool("showHide");
-            if (hide == null)
-                return FormatError(NoConnectorVisChange);
+            // The value is passed straight to SetLinkHidden as its visible flag (true shows the
+            // links); a missing value rejects the whole call before anything is saved.
+            bool? visible = cmd.GetBool("showHide");
+            if (visible == null)
+                return FormatError(RequiredDataMissing);
 
             dia.Save();
             MessageCollector joined = new();
@@ -243,20 +243,20 @@ namespace ModelQueries
                     int? rawID = connectorItem.GetInt();
                     if (rawID == null) continue;
                     int connectorID = rawID.Value;
-                    switch (dia.SetLinkHidden(connectorID, hide.Value, out string err))
+                    switch (dia.SetLinkHidden(connectorID, visible.Value, out string err))
                     {
-                        case DiagramInfo.PlaceResult.IDNonExistent: // error, id doesn't exist in diagram
+                        case DiagramInfo.PlaceResult.NotFound: // error, id doesn't exist in diagram
                             joined.AddPair($"connectorID {connectorID}", "not found in the diagram"); break;
-                        case DiagramInfo.PlaceResult.NotEmpty:
-                            joined.AddMessage($"connectorID {connectorID}", err);break;
+                        case DiagramInfo.PlaceResult.Failed:
+                            joined.AddPair($"connectorID {connectorID}", err);break;
                     }
                 }
             } finally {
                 dia.Reload();
             }
             // Success is the collector finding no messages; otherwise all of them are returned
-            // under ErrorConnectorID.
-            return joined.Flush(ErrorConnectorID);
+            // under InvalidConnectorId.
+            return joined.Flush(InvalidConnectorId);
         }
 
         private static string BendingPoints(in DiagramInfo dia, in JsonRequest cmd)
@@ -270,7 +270,7 @@ namespace ModelQueries
                 // A missing or zero connectorID is reported as a failure with id 0, unlike element
                 // removal which skips it.
                 if (connectorID == 0)
-                { errsJoined.AddFailureWithCode(null, ErrorConnectorID, connectorID); continue; }
+                { errsJoined.AddFailureWithCode(null, InvalidConnectorId, connectorID); continue; }
 
                 List<(int, int)>? bendingPoints = null;
                 // Without a path, null is passed so existing bending points are presumably kept. A
@@ -278,7 +278,7 @@ namespace ModelQueries
                 if (item.GetString("path") != null)
                 {
                     bendingPoints = [];
-                    foreach (var point in item.GetJsonArray("path"))
+                    foreach (var point in item.GetItems("path"))
                         bendingPoints.Add(
                             (point.GetInt("x") ?? 0,
                             point.GetInt("y") ?? 0));
@@ -289,8 +289,8 @@ namespace ModelQueries
                     bendingPoints);
                 switch (result)
                 {
-                    case DiagramInfo.PlaceResult.IDNonExistent: errsJoined.AddFailureWithCode(null, ErrorConnectorID, connectorID); break;
-                    case DiagramInfo.PlaceResult.NotEmpty: errsJoined.AddFailureFromLastError(null, connectorID); break;
+                    case DiagramInfo.PlaceResult.NotFound: errsJoined.AddFailureWithCode(null, InvalidConnectorId, connectorID); break;
+                    case DiagramInfo.PlaceResult.Failed: errsJoined.AddFailureFromLastError(null, connectorID); break;
                     default: errsJoined.AddSuccess(null, null, connectorID); break;
                 }
             }

@@ -38,7 +38,7 @@ namespace ModelQueries
             if (dia == null) return;
 
             if (!dia.HasId())
-            { errsJoined.AddFailureWithCode(name, DiagramIDNotFound, diagramID); return; }
+            { errsJoined.AddFailureWithCode(name, InvalidDiagramId, diagramID); return; }
 
             dia.Name = name ?? dia.Name;
             dia.Notes = TextNormalizer.NormalizeNewLines(item.GetString("description")) ?? dia.Notes;
@@ -71,7 +71,7 @@ namespace ModelQueries
                 ModelElement owningElement = new(owningElementIDBasis);
                 if (!owningElement.IsValid())
                 {
-                    errsJoined.AddFailureWithCode(name, NoElementOrDia, diagramID); return null;
+                    errsJoined.AddFailureWithCode(name, InvalidElementId, diagramID); return null;
                 }
                 dia = owningElement.CreateDiagram(typeInput);
                 if (!dia.HasId())
@@ -85,17 +85,17 @@ namespace ModelQueries
             PackageEntry owningPack = new(owningPackageID);
             if (!owningPack.HasData())
             {
-                errsJoined.AddFailureWithCode(name, NoPackID, diagramID); return null;
+                errsJoined.AddFailureWithCode(name, InvalidPackageId, diagramID); return null;
             }
             // Diagrams cannot be placed directly in a model package.
             if (owningPack.IsModelPackage())
             {
-                errsJoined.AddFailureWithCode(name, ErrorDiaInPack, diagramID); return null;
+                errsJoined.AddFailureWithCode(name, RootPackageContentForbidden, diagramID); return null;
             }
             dia = owningPack.CreateDiagram(typeInput);
             if (dia == null)
             {
-                errsJoined.AddFailureWithCode(name, ErrorDiaType, diagramID); return null;
+                errsJoined.AddFailureWithCode(name, UnsupportedType, diagramID); return null;
             }
             dia.PackageId = owningPack.PackageId;
             // ParentId 0 means the diagram hangs directly under the package.
@@ -107,16 +107,16 @@ namespace ModelQueries
         {
             DiagramInfo dia = new DiagramInfo(diagramID);
             if (!dia.HasId())
-            { errsJoined.AddFailureWithCode(name, DiagramIDNotFound, diagramID); return null; }
+            { errsJoined.AddFailureWithCode(name, InvalidDiagramId, diagramID); return null; }
             int? owningPackageID = NullableConverter.ZeroToNull(item.GetInt("owningPackageID"));
             if (owningPackageID != null)
             {
                 PackageEntry owningPack = new(owningPackageID);
                 if (!owningPack.HasData())
-                { errsJoined.AddFailureWithCode(name, ErrorPackID, diagramID); return null; }
+                { errsJoined.AddFailureWithCode(name, InvalidPackageId, diagramID); return null; }
                 if (owningPack.IsModelPackage())
                 {
-                    errsJoined.AddFailureWithCode(name, ErrorDiaInPack, diagramID); return null;
+                    errsJoined.AddFailureWithCode(name, RootPackageContentForbidden, diagramID); return null;
                 }
             }
             int? owningElementID = item.GetInt("owningElementID");
@@ -125,7 +125,7 @@ namespace ModelQueries
             {
                 owningElement = new(owningElementID);
                 if (!owningElement.IsValid())
-                { errsJoined.AddFailureWithCode(name, NoElementOrDia, diagramID); return null; }
+                { errsJoined.AddFailureWithCode(name, InvalidElementId, diagramID); return null; }
             }
             // An explicit package wins, then the owning element's package, then the current one.
             dia.PackageId = owningPackageID ?? owningElement?.PackageId ?? dia.PackageId;

@@ -368,7 +368,7 @@ namespace ModelQueries
             }
             return se;
         }
-        private DiagramPosition GetPosition(int elementId)
+        private Bounds GetPosition(int elementId)
         {
             try
             {
@@ -378,10 +378,10 @@ namespace ModelQueries
                 }
 
                 EA.DiagramObject dio = _Diagram.GetDiagramObjectByID(elementId, "");
-                return (dio == null) ? null : new DiagramPosition
+                return (dio == null) ? null : new Bounds
                 {
-                    Left = dio.left,
-                    Top = -dio.top,
+                    X = dio.left,
+                    Y = -dio.top,
                     Width = dio.right - dio.left,
                     Height = dio.top - dio.bottom
                 };
@@ -427,21 +427,21 @@ namespace ModelQueries
 
             foreach (EA.DiagramLink dl in _Diagram.DiagramLinks)
             {
-                Connector2 conn = cn.FindById(dl.ConnectorID);
+                ConnectorModel conn = cn.FindById(dl.ConnectorID);
                 if (conn == null)
                 {
                     continue;
                 }
-                conn.Routing = new ConnectorRouting
+                conn.DiagramPath = new ConnectorRouting
                 {
                     RoutingStyle = ConnectorRouting.ToStyleName(dl.LineStyle)
                 };
                 if (dl.Path != "")
                 {
-                    conn.Routing.Path = new RoutePath();
+                    conn.DiagramPath.Path = new RoutePath();
                     foreach (string f in dl.Path.Split(';'))
                     {
-                        conn.Routing.Path.AddParsedPoint(f);
+                        conn.DiagramPath.Path.AddParsedPoint(f);
                     }
                 }
             }
@@ -496,7 +496,7 @@ namespace ModelQueries
         {
             if (_Diagram == null)
             {
-                ErrorMessages.SetError(ErrorMessages.ErrorCode.DiagramNotFound);
+                ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidDiagramId);
                 return false;
             }
 
@@ -510,7 +510,7 @@ namespace ModelQueries
                         dio.BorderColor = el.AppliedFormat?.BorderColor?.ToPacked() ?? dio.BorderColor;
                         dio.FontColor = el.AppliedFormat?.TextColor?.ToPacked() ?? dio.FontColor;
                         dio.BackgroundColor = el.AppliedFormat?.BackgroundColor?.ToPacked() ?? dio.BackgroundColor;
-                        dio.BorderLineWidth = el.AppliedFormat?.BorderWidth?.Value ?? dio.BorderLineWidth;
+                        dio.BorderLineWidth = el.AppliedFormat?.BorderWidth?.Width ?? dio.BorderLineWidth;
                         if (!dio.Update())
                         {
                             Logger.WriteError("Diagram.ApplyElementStyle", dio.GetLastError());
@@ -520,7 +520,7 @@ namespace ModelQueries
                         return true;
                     }
                 }
-                ErrorMessages.SetError(ErrorMessages.ErrorCode.NotOnDiagram);
+                ErrorMessages.SetError(ErrorMessages.ErrorCode.ElementNotInDiagram);
                 return false;
             }
             catch (Exception ex)
@@ -534,11 +534,11 @@ namespace ModelQueries
                 Reload();
             }
         }
-        public bool ApplyConnectorStyle(Connector2 conn)
+        public bool ApplyConnectorStyle(ConnectorModel conn)
         {
             if (_Diagram == null)
             {
-                ErrorMessages.SetError(ErrorMessages.ErrorCode.DiagramNotFound);
+                ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidDiagramId);
                 return false;
             }
 
@@ -550,8 +550,8 @@ namespace ModelQueries
                 {
                     if (dl.ConnectorID == conn.ConnectorId)
                     {
-                        dl.LineColor = conn.Style?.Color?.ToPacked() ?? dl.LineColor;
-                        dl.LineWidth = conn.Style?.Width?.Value ?? dl.LineWidth;
+                        dl.LineColor = conn.Style?.LineColor?.ToPacked() ?? dl.LineColor;
+                        dl.LineWidth = conn.Style?.Width?.Width ?? dl.LineWidth;
                         if (!dl.Update())
                         {
                             Logger.WriteError("Diagram.ApplyConnectorStyle", dl.GetLastError());
@@ -561,7 +561,7 @@ namespace ModelQueries
                         return true;
                     }
                 }
-                ErrorMessages.SetError(ErrorMessages.ErrorCode.NotOnDiagram);
+                ErrorMessages.SetError(ErrorMessages.ErrorCode.ElementNotInDiagram);
                 return false;
             }
             catch (Exception ex)
@@ -634,7 +634,7 @@ namespace ModelQueries
                 EA.DiagramObject dio = _Diagram.GetDiagramObjectByID(elementId, "");
                 if ((dio == null) && (!left.HasValue || !top.HasValue || !width.HasValue || !height.HasValue))
                 {
-                    return ErrorMessages.FormatError(ErrorMessages.ErrorCode.PositionRequired);
+                    return ErrorMessages.FormatError(ErrorMessages.ErrorCode.RequiredDataMissing);
                 }
                 else if (dio == null)
                 {
@@ -702,11 +702,11 @@ namespace ModelQueries
 
             _Diagram.DiagramObjects.Refresh();
             // Sort by size
-            SizeSorter sizedElementIds = new SizeSorter();
+            IdValueMap sizedElementIds = new IdValueMap();
             foreach (EA.DiagramObject dio in _Diagram.DiagramObjects)
             {
                 int size = (dio.right - dio.left) * (dio.top - dio.bottom);
-                sizedElementIds.Add(size, dio.ElementID);
+                sizedElementIds.AddAtNextFreeKey(size, dio.ElementID);
             }
             int order = 0;
             foreach (int elementId in sizedElementIds)

@@ -36,6 +36,11 @@ namespace ModelQueries
             Width = BorderWidth.Create(new int?(lineWidth), scope, false);
         }
 
+        public bool IsEmpty()
+        {
+            return LineColor == null && Width == null;
+        }
+
         public LineStyle(ScopedColor lineColor, BorderWidth width)
         {
             LineColor = lineColor;

@@ -21,14 +21,14 @@ namespace ModelQueries
         private static bool resolverRegistered = false;
 
         /// <summary>
-        /// Each construction resets ReaderState and swaps the active repository. The assembly
+        /// Each construction resets TypeListState and swaps the active repository. The assembly
         /// resolver is hooked up only once per AppDomain, so repeated construction does not stack
         /// handlers.
         /// </summary>
         public EaReader(Repository rep)
         {
             ActiveRepository = rep;
-            ReaderState.Reset();
+            TypeListState.Reset();
 
             if (!resolverRegistered)
             {
@@ -53,7 +53,7 @@ namespace ModelQueries
                 Logger.WriteError("EAReader.Execute", e);
                 ErrorMessages.ClearError();
                 ErrorMessages.SetError(e);
-                return ErrorMessages.FormatError(ErrorMessages.ErrorCode.SCRIPT_EXCEPTION);
+                return ErrorMessages.FormatError(ErrorMessages.ErrorCode.ErrorOccurred);
             }
         }
 
@@ -64,20 +64,20 @@ namespace ModelQueries
         {
             // The repository's LastUpdate is recorded before any handler runs, so each command
             // sees the state as of its own arrival.
-            ReaderState.SetLastUpdate(ActiveRepository.LastUpdate);
-            Logger.WriteData("Received", data);
+            TypeListState.SetType(ActiveRepository.LastUpdate);
+            Logger.WriteFullLog("Received", data);
             ErrorMessages.ClearError();
 
             JsonRequest json = new JsonRequest(data);
             if (json.HasError)
             {
-                return ErrorMessages.FormatError(ErrorMessages.ErrorCode.PARSE_ERROR);
+                return ErrorMessages.FormatError(ErrorMessages.ErrorCode.ParameterInvalid);
             }
 
             string command = json.GetCommand();
             if (command == "")
             {
-                return ErrorMessages.FormatError(ErrorMessages.ErrorCode.PARSE_ERROR);
+                return ErrorMessages.FormatError(ErrorMessages.ErrorCode.ParameterInvalid);
             }
 
             // The option command has its own dotted name, but its prefix matches no handler. It
@@ -109,7 +109,7 @@ namespace ModelQueries
                     return UiCommandHandler.Execute(json);
                 default:
                     Logger.WriteError("EAReader.Execute", "NotImplemented: " + command);
-                    return ErrorMessages.FormatError(ErrorMessages.ErrorCode.NOT_IMPLEMENTED);
+                    return ErrorMessages.FormatError(ErrorMessages.ErrorCode.ToolNotImplemented);
             }
         }
 

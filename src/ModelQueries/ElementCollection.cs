@@ -33,7 +33,7 @@ namespace ModelQueries
             if (whereClause == "") return;
 
             SqlQueryResult query = new SqlQueryResult(BaseQuery + " " + whereClause);
-            foreach (StringPairList row in query.GetRows())
+            foreach (StringPairList row in query.EnumerateRows())
             {
                 AddIfValid(new ModelElement(row));
             }

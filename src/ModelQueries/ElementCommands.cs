@@ -37,7 +37,7 @@ namespace ModelQueries
                         element = new ModelElement(json.GetInt("elementID"));
                         if (!element.IsValid())
                         {
-                            return ErrorMessages.FormatError(ErrorMessages.ErrorCode.NO_ELEMENT);
+                            return ErrorMessages.FormatError(ErrorMessages.ErrorCode.InvalidElementId);
                         }
                         break;
                 }
@@ -59,18 +59,18 @@ namespace ModelQueries
                         return new JsonObject().ToString();
 
                     default:
-                        return ErrorMessages.FormatError(ErrorMessages.ErrorCode.NOT_IMPLEMENTED);
+                        return ErrorMessages.FormatError(ErrorMessages.ErrorCode.ToolNotImplemented);
                 }
             }
             catch (Exception e)
             {
-                return CommandUtil.HandleException("ElementCommands.Execute", command, e);
+                return CommandUtil.PrintError("ElementCommands.Execute", command, e);
             }
         }
 
         private static string GetElements(JsonRequest json)
         {
-            return CommandUtil.GetEach(json, "elementIDs", "elements", elementID => new ModelElement(elementID), element => element.IsValid(), ErrorMessages.ErrorCode.NO_ELEMENT, (element, jsonBuilder) =>
+            return CommandUtil.GetEach(json, "elementIDs", "elements", elementID => new ModelElement(elementID), element => element.IsValid(), ErrorMessages.ErrorCode.InvalidElementId, (element, jsonBuilder) =>
             {
                 jsonBuilder.SetValue("properties", element);
                 jsonBuilder.SetValue("connectors", element.ConnectorsQuery());
@@ -89,7 +89,7 @@ namespace ModelQueries
         /// </summary>
         private static string CloneElements(JsonRequest json)
         {
-            return CommandUtil.ProcessEach(json, "elementIDs", elementID => new ModelElement(elementID), element => element.IsValid(), ErrorMessages.ErrorCode.NO_ELEMENT, (element, report) =>
+            return CommandUtil.ProcessEach(json, "elementIDs", elementID => new ModelElement(elementID), element => element.IsValid(), ErrorMessages.ErrorCode.InvalidElementId, (element, report) =>
             {
                 ModelElement cloned = element.Clone();
                 if (cloned != null)
@@ -108,7 +108,7 @@ namespace ModelQueries
             string folderPath = GetExistingFolder(json, "pathToExport");
             if (folderPath == null)
             {
-                return ErrorMessages.FormatError(ErrorMessages.ErrorCode.INVALID_PARAMETER);
+                return ErrorMessages.FormatError(ErrorMessages.ErrorCode.PathInvalid);
             }
 
             return ForEachElement(json, element => element.SaveLinkedDocument(folderPath));
@@ -119,7 +119,7 @@ namespace ModelQueries
             string folderPath = GetExistingFolder(json, "pathToImport");
             if (folderPath == null)
             {
-                return ErrorMessages.FormatError(ErrorMessages.ErrorCode.INVALID_PARAMETER);
+                return ErrorMessages.FormatError(ErrorMessages.ErrorCode.PathInvalid);
             }
 
             return ForEachElement(json, element => element.LoadLinkedDocument(folderPath));
@@ -163,11 +163,11 @@ namespace ModelQueries
                 string result = func(element);
                 if (result != "")
                 {
-                    collector.AddJson($"elementID {elementID}", result);
+                    collector.AddPair($"elementID {elementID}", result);
                 }
             }
 
-            return collector.Flush(ErrorMessages.ErrorCode.NO_ELEMENT);
+            return collector.Flush(ErrorMessages.ErrorCode.InvalidElementId);
         }
 
         /// <summary>
@@ -289,13 +289,13 @@ namespace ModelQueries
                 owner.OwningPackage = new PackageEntry(owningPackageId);
                 if (!owner.OwningPackage.HasData())
                 {
-                    return ErrorMessages.ErrorCode.NO_PACKAGE;
+                    return ErrorMessages.ErrorCode.InvalidPackageId;
                 }
                 // Elements cannot be created directly under a model root package, so that case
                 // returns IS_MODEL.
                 if (owner.OwningPackage.IsModelPackage())
                 {
-                    return ErrorMessages.ErrorCode.IS_MODEL;
+                    return ErrorMessages.ErrorCode.RootPackageContentForbidden;
                 }
             }
             if (owningElementId != null && owningElementId != 0)
@@ -303,7 +303,7 @@ namespace ModelQueries
                 owner.OwningElement = new ModelElement(owningElementId);
                 if (!(owner.OwningElement.IsValid() && owningElementId != elementId))
                 {
-                    return ErrorMessages.ErrorCode.ELEMENT_NOT_FOUND;
+                    return ErrorMessages.ErrorCode.InvalidElementId;
                 }
             }
             return null;
@@ -323,7 +323,7 @@ namespace ModelQueries
                 created = paramSet.OwningElement.FindChildElement(name, type);
                 if (created == null)
                 {
-                    report.AddFailureWithCode(name, ErrorMessages.ErrorCode.ELEMENT_NOT_FOUND, 0);
+                    report.AddFailureWithCode(name, ErrorMessages.ErrorCode.InvalidElementId, 0);
                     return null;
                 }
                 // The found child is moved into its owner's package so the two stay together.
@@ -335,7 +335,7 @@ namespace ModelQueries
             }
             else
             {
-                report.AddFailureWithCode(name, ErrorMessages.ErrorCode.NO_PACKAGE, 0);
+                report.AddFailureWithCode(name, ErrorMessages.ErrorCode.InvalidPackageId, 0);
                 return null;
             }
             if (created == null || !created.IsValid())
@@ -351,7 +351,7 @@ namespace ModelQueries
             ModelElement element = new ModelElement(elementId);
             if (!element.IsValid())
             {
-                report.AddFailureWithCode(name, ErrorMessages.ErrorCode.ELEMENT_NOT_FOUND, elementId);
+                report.AddFailureWithCode(name, ErrorMessages.ErrorCode.InvalidElementId, elementId);
                 return null;
             }
 
@@ -399,7 +399,7 @@ namespace ModelQueries
             else if (element.MetaType == "CallOperationAction" || type == "CallOperationAction")
             {
                 element.SetAsAction("CallOperation");
-                ClassifierInfo classifier = new ClassifierInfo(element.ClassifierId ?? 0);
+                Operation classifier = new Operation(element.ClassifierId ?? 0);
                 string actionGuid = classifier.IsValid() ? classifier.GetGuid() : null;
                 element.ClassifierId = null;
                 return actionGuid;
@@ -414,7 +414,7 @@ namespace ModelQueries
         private static int ApplyStyle(ModelElement element, JsonItem elementInfo)
         {
             JsonItem style = elementInfo.GetObject("style");
-            if (style.IsNull) //null or エラー
+            if (!style.IsValid) //null or エラー
             {
                 return 0;
             }
@@ -439,7 +439,7 @@ namespace ModelQueries
         private static void ApplyTaggedValues(ModelElement element, JsonItem elementInfo, ResultReport report) 
         {
             bool textSet = false; //text=がjson内にある or MemoのdescriptionからEA仕様の"text"を設定済み -> 追加では不要
-            foreach (JsonItem taggedValue in elementInfo.GetArray("taggedValues"))
+            foreach (JsonItem taggedValue in elementInfo.GetItems("taggedValues"))
             {
                 if (taggedValue["name"] == "text") //EA 16対応
                 {
@@ -449,7 +449,7 @@ namespace ModelQueries
                     }
                     textSet = true;
                 }
-                else if (!element.SetProperty(CommandUtil.ToProperty(taggedValue)))
+                else if (!element.SetProperty(CommandUtil.CreateTaggedValue(taggedValue)))
                 {
                     report.AddTaggedFailure(element.Name, taggedValue["name"], element.ElementId);
                 }

@@ -94,7 +94,7 @@ namespace ModelQueries
         /// Legge e passa il campo singolo cercato del record
         /// </summary>
 
-        public string? this[string name] => qh(name);
+        public string? this[string name] => GetString(name);
 
         /// <summary>
         /// Prova a trasformare il valore in intero, restituisce null se assente e 0 se non valido.
@@ -102,7 +102,7 @@ namespace ModelQueries
 
         public int? GetInt(string name = "")
         {
-            string text = qh(name);
+            string text = GetString(name);
 
             if (text == null) return null;
 
@@ -117,7 +117,7 @@ namespace ModelQueries
 
         public bool? GetBool(string name = "")
         {
-            string text = qh(name);
+            string text = GetString(name);
 
             if (text == null) return null;
 
@@ -202,6 +202,36 @@ namespace ModelQueries
                 if (entry.ValueKind == JsonValueKind.Object)
                     yield return new JsonItem(entry);
             }
+        }
+
+        /// <summary>
+        /// Legge il testo del campo indicato; il nome vuoto legge l'oggetto stesso. Null se assente
+        /// </summary>
+        public string? GetString(string name)
+        {
+            if (name == "") return ReadValue(_element);
+            if (_element.ValueKind != JsonValueKind.Object || !_element.TryGetProperty(name, out JsonElement value)) return null;
+            return ReadValue(value);
+        }
+
+        /// <summary>
+        /// Restituisce l'oggetto figlio indicato, o Empty se assente
+        /// </summary>
+        public JsonItem GetObject(string name)
+        {
+            if (_element.ValueKind != JsonValueKind.Object || !_element.TryGetProperty(name, out JsonElement value)) return Empty;
+            return new JsonItem(value);
+        }
+
+        /// <summary>
+        /// Restituisce gli elementi dell'array figlio indicato; nessuno se assente o non array
+        /// </summary>
+        public IEnumerable<JsonItem> GetItems(string name)
+        {
+            JsonItem child = GetObject(name);
+            if (!child.IsArray) yield break;
+            foreach (JsonElement item in child._element.EnumerateArray())
+                yield return new JsonItem(item);
         }
 
         /// <summary>

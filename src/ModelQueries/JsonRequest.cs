@@ -20,7 +20,7 @@ namespace ModelQueries
             try
             {
                 request = JsonItem.Parse(input);
-                if (!request.HasValue)
+                if (!request.IsValid)
                 {
                     request = JsonItem.Empty;
                     HasError = true;
@@ -35,18 +35,18 @@ namespace ModelQueries
 
         public string GetCommand()
         {
-            return request.Get("command") ?? "";
+            return request.GetString("command") ?? "";
         }
 
         private JsonItem GetData()
         {
             // The "data" section is looked up once and cached for later getters.
-            return data ??= request.GetData("data");
+            return data ??= request.GetObject("data");
         }
 
         public string GetString(string key)
         {
-            return GetData().Get(key);
+            return GetData().GetString(key);
         }
 
         public int? GetInt(string key)
@@ -61,7 +61,7 @@ namespace ModelQueries
 
         public IEnumerable<JsonItem> GetItems(string key)
         {
-            return GetData().GetEntities(key);
+            return GetData().GetItems(key);
         }
     }
     internal class TaggedValue

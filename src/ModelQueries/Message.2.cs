@@ -19,13 +19,13 @@ namespace ModelQueries
                 }
                 else
                 {
-                    result = ErrorMessages.FormatError(ErrorMessages.ErrorCode.UnknownCommand);
+                    result = ErrorMessages.FormatError(ErrorMessages.ErrorCode.ToolNotImplemented);
                 }
                 return result;
             }
             catch (Exception ex)
             {
-                return CommandUtil.ReportException("MessageCommands.Execute", command, ex);
+                return CommandUtil.PrintError("MessageCommands.Execute", command, ex);
             }
         }
 
@@ -41,18 +41,18 @@ namespace ModelQueries
             // built for id 0.
             if (diagramId == 0)
             {
-                return ErrorMessages.FormatError(ErrorMessages.ErrorCode.DiagramNotFound);
+                return ErrorMessages.FormatError(ErrorMessages.ErrorCode.InvalidDiagramId);
             }
             DiagramInfo diagram = new DiagramInfo(diagramId);
             if (!diagram.HasId())
             {
-                return ErrorMessages.FormatError(ErrorMessages.ErrorCode.DiagramNotFound);
+                return ErrorMessages.FormatError(ErrorMessages.ErrorCode.InvalidDiagramId);
             }
             // Messages are accepted only on sequence and collaboration (communication) diagrams;
             // the diagram type is also compared with the connector type further on.
             if (diagram.DiagramType != "Sequence" && diagram.DiagramType != "Collaboration")
             {
-                return ErrorMessages.FormatError(ErrorMessages.ErrorCode.WrongDiagramType);
+                return ErrorMessages.FormatError(ErrorMessages.ErrorCode.DiagramTypeUnsupported);
             }
             // The diagram is saved before connectors change and reloaded at the end, so the model
             // matches what the diagram shows.
@@ -102,7 +102,7 @@ namespace ModelQueries
             bool isNew = connectorId.GetValueOrDefault() == 0;
             // A connectorID of zero or missing creates a connector; any other value must point to
             // an existing one.
-            Connector2? connector = isNew ? CreateConnector(diagram.DiagramType, sourceId, targetId, report) : LoadConnector(connectorId!.Value, report);
+            ConnectorModel? connector = isNew ? CreateConnector(diagram.DiagramType, sourceId, targetId, report) : LoadConnector(connectorId!.Value, report);
             if (connector == null)
             {
                 return null;
@@ -117,7 +117,7 @@ namespace ModelQueries
             // edited through a collaboration diagram, and the other way round.
             if (connector.ConnectorType != diagram.DiagramType)
             {
-                report.AddFailureWithCode(connector.Name, ErrorMessages.ErrorCode.InvalidConnector, connectorId);
+                report.AddFailureWithCode(connector.Name, ErrorMessages.ErrorCode.InvalidConnectorInfo, connectorId);
                 return null;
             }
             // Missing name, description or end ids keep their current values, so a partial update
@@ -126,19 +126,19 @@ namespace ModelQueries
             connector.Notes = TextNormalizer.NormalizeNewLines(item["description"]) ?? connector.Notes;
             connector.Direction = "from source to target";
             connector.DiagramId = diagram.DiagramId;
-            connector.Source.ElementId = sourceId ?? connector.Source.ElementId;
-            connector.Target.ElementId = targetId ?? connector.Target.ElementId;
+            connector.SourceProperties.ElementId = sourceId ?? connector.SourceProperties.ElementId;
+            connector.TargetProperties.ElementId = targetId ?? connector.TargetProperties.ElementId;
             // On a collaboration diagram a message sits on an association between its two ends,
             // and with no association the item fails.
             if (diagram.DiagramType == "Collaboration")
             {
-                int associationId = Message.FindAssociationId(connector.Source.ElementId, connector.Target.ElementId);
+                int associationId = Message.FindAssociationId(connector.SourceProperties.ElementId, connector.TargetProperties.ElementId);
                 if (associationId == 0)
                 {
-                    report.AddFailureWithCode(connector.Name, ErrorMessages.ErrorCode.AssociationNotFound, connectorId);
+                    report.AddFailureWithCode(connector.Name, ErrorMessages.ErrorCode.NoAssociationConnector, connectorId);
                     return null;
                 }
-                connector.AssociationConnectorId = associationId;
+                connector.AggregationOverride = associationId;
             }
             bool? needsReorder = null;
             if (position.HasValue)
@@ -148,11 +148,11 @@ namespace ModelQueries
                 {
                     position = order.GetLastPosition() + 1;
                 }
-                connector.SequenceNumber = position;
+                connector.SequenceNo = position;
                 needsReorder = position != 0 || connector.ConnectorId != 0;
             }
             // A null flag from ParseBool means the property was not given in the request.
-            connector.SetMessageProperties(ParseBool(item["isAsynchronousMessage"]), ParseBool(item["isReturnMessage"]), item["arguments"], item["returnValue"]);
+            connector.SetTransitionDetails(ParseBool(item["isAsynchronousMessage"]), ParseBool(item["isReturnMessage"]), item["arguments"], item["returnValue"]);
             StyleMapper.ApplyDiagramStyle(connector, item);
             string? operationGuid = null;
             int operationId = item.GetInt("operationID").GetValueOrDefault();
@@ -160,17 +160,17 @@ namespace ModelQueries
             // item.
             if (operationId != 0)
             {
-                ClassifierInfo operation = new ClassifierInfo(operationId);
-                if (operation.Id == 0)
+                Operation operation = new Operation(operationId);
+                if (operation.OperationId == 0)
                 {
-                    report.AddFailureWithCode(connector.Name, ErrorMessages.ErrorCode.OperationNotFound, connectorId.GetValueOrDefault());
+                    report.AddFailureWithCode(connector.Name, ErrorMessages.ErrorCode.InvalidOperationId, connectorId.GetValueOrDefault());
                     // A missing operation stops the item before it is saved, yet the reorder flag
                     // already worked out is still passed back.
                     return needsReorder;
                 }
                 operationGuid = operation.GetGuid();
                 connector.Name = operation.Name;
-                connector.SetMessageProperties(null, null, operation.GetParameters().ToString().Trim(), operation.ReturnType ?? "");
+                connector.SetTransitionDetails(null, null, operation.GetParameterList().ToString().Trim(), operation.ReturnType ?? "");
             }
             if (!connector.Save())
             {
@@ -178,11 +178,11 @@ namespace ModelQueries
                 return needsReorder;
             }
             // A style error does not undo the save; it is reported next to the success entry.
-            if (connector.StyleError != null)
+            if (connector.UpdateError != null)
             {
-                report.AddFailure(connector.Name + " (message settings)", connector.StyleError, connector.ConnectorId);
+                report.AddFailure(connector.Name + " (message settings)", connector.UpdateError, connector.ConnectorId);
             }
-            if (operationGuid != null && !connector.SetProperty("operation_guid", operationGuid))
+            if (operationGuid != null && !connector.MatchesTaggedValue("operation_guid", operationGuid))
             {
                 report.AddTaggedFailure(connector.Name, "operation_guid", connector.ConnectorId);
             }
@@ -191,7 +191,7 @@ namespace ModelQueries
             // given.
             if (diagram.DiagramType == "Collaboration" && (offset.HasValue || isNew))
             {
-                if (diagram.SetMessagePosition(connector.ConnectorId, connector.Source.ElementId, connector.AssociationConnectorId.GetValueOrDefault(), offset) != default)
+                if (diagram.SetMessagePosition(connector.ConnectorId, connector.SourceProperties.ElementId, connector.AggregationOverride.GetValueOrDefault(), offset) != default)
                 {
                     report.AddFailureFromLastError(connector.Name + " (position)", connector.ConnectorId);
                 }
@@ -199,33 +199,33 @@ namespace ModelQueries
             report.AddSuccess(connector.Name, "Message", connector.ConnectorId);
             // The order is updated only after a successful save; a message with no sequence number
             // goes to position 1.
-            order.InsertAt(connector.SequenceNumber.GetValueOrDefault(1), connector.ConnectorId);
+            order.InsertAt(connector.SequenceNo.GetValueOrDefault(1), connector.ConnectorId);
             return needsReorder;
         }
 
-        private static Connector2? CreateConnector(string connectorType, int? sourceId, int? targetId, ResultReport report)
+        private static ConnectorModel? CreateConnector(string connectorType, int? sourceId, int? targetId, ResultReport report)
         {
             ModelElement source = new ModelElement(sourceId);
             if (!source.IsValid())
             {
-                report.AddFailureWithCode(null, ErrorMessages.ErrorCode.InvalidConnector, 0);
+                report.AddFailureWithCode(null, ErrorMessages.ErrorCode.InvalidElementId, 0);
                 return null;
             }
-            Connector2? connector = source.CreateConnector(connectorType, targetId);
-            if (connector == null || !connector.Exists())
+            ConnectorModel? connector = source.CreateConnector(connectorType, targetId);
+            if (connector == null || !connector.HasConnector())
             {
-                report.AddFailureWithCode(null, ErrorMessages.ErrorCode.CreationFailed, 0);
+                report.AddFailureWithCode(null, ErrorMessages.ErrorCode.CreateFailed, 0);
                 return null;
             }
             return connector;
         }
 
-        private static Connector2? LoadConnector(int connectorId, ResultReport report)
+        private static ConnectorModel? LoadConnector(int connectorId, ResultReport report)
         {
-            Connector2 connector = new Connector2(connectorId);
-            if (!connector.Exists())
+            ConnectorModel connector = new ConnectorModel(connectorId);
+            if (!connector.HasConnector())
             {
-                report.AddFailureWithCode(connector.Name, ErrorMessages.ErrorCode.InvalidConnector, connectorId);
+                report.AddFailureWithCode(connector.Name, ErrorMessages.ErrorCode.InvalidConnectorId, connectorId);
                 return null;
             }
             return connector;
@@ -259,7 +259,7 @@ namespace ModelQueries
             {
                 return;
             }
-            foreach (StringPairList row in new SqlQueryResult(query).GetRows())
+            foreach (StringPairList row in new SqlQueryResult(query).EnumerateRows())
             {
                 InsertAt(row.GetInt("IDX", 0), row.GetInt("OID", 0));
             }

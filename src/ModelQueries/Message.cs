@@ -41,17 +41,17 @@ namespace ModelQueries
     {
       Message message = new Message
       {
-        ConnectorId = info.connectorID,
-        Name = NullableConverter.EmptyToNull(info.name),
-        ReturnValue = NullableConverter.EmptyToNull(info.returnValue),
-        SenderElementId = info.sender_id,
-        ReceiverElementId = info.receiver_id,
-        IsReturnMessage = info.isReturn,
-        IsAsynchronousMessage = info.isAsync,
-        OrderInDiagram = info.order,
-        Arguments = NullableConverter.EmptyToNull(info.arguments),
-        Description = NullableConverter.EmptyToNull(info.description),
-        RelatedOperationId = NullableConverter.ZeroToNull(info.relatedOperation_id)
+        ConnectorId = info.ConnectorId,
+        Name = NullableConverter.EmptyToNull(info.MessageName),
+        ReturnValue = NullableConverter.EmptyToNull(info.ReturnValue),
+        SenderElementId = info.ClientId,
+        ReceiverElementId = info.SupplierId,
+        IsReturnMessage = info.IsFlagged,
+        IsAsynchronousMessage = info.IsAsynchronous,
+        OrderInDiagram = info.SequenceNo,
+        Arguments = NullableConverter.EmptyToNull(info.Parameters),
+        Description = NullableConverter.EmptyToNull(info.Notes),
+        RelatedOperationId = NullableConverter.ZeroToNull(info.OperationId)
       };
       // A "void" return value is treated the same as no return value, so callers only ever see
       // null for it.
@@ -106,15 +106,15 @@ namespace ModelQueries
       int idx = 0;
       foreach (int connectorID in orderedIdList)
       {
-        Connector2 table = new Connector2(connectorID);
+        ConnectorModel table = new ConnectorModel(connectorID);
         // Sequence numbers start at 1. For example, three IDs are numbered 1, 2 and 3 whatever
         // values they held before.
         idx++;
         // Only connectors whose number changes are written back.
-        if (table.order != idx)
+        if (table.SequenceNo != idx)
         {
-          table.order = idx;
-          if (!table.Update())
+          table.SequenceNo = idx;
+          if (!table.Save())
           {
             Logger.WriteError($"Message.ResetMessageOrder", $"ConnectorID={connectorID}");
             success = false;

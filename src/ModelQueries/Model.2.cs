@@ -91,12 +91,12 @@ namespace ModelQueries
                         return Delete(request);
                     default:
                         Logger.WriteError("EAReader.Execute", "NotImplemented: " + text);
-                        return ErrorMessages.FormatError(ErrorMessages.ErrorCode.UnknownCommand);
+                        return ErrorMessages.FormatError(ErrorMessages.ErrorCode.ToolNotImplemented);
                 }
             }
             catch (Exception ex)
             {
-                return CommandUtil.ReportException("ModelCommands.Execute", text, ex);
+                return CommandUtil.PrintError("ModelCommands.Execute", text, ex);
             }
         }
 
@@ -117,14 +117,14 @@ namespace ModelQueries
             // only whitespace count as missing.
             if (text == null && text2 == null && text3 == null)
             {
-                return ErrorMessages.FormatError(ErrorMessages.ErrorCode.MissingParameter);
+                return ErrorMessages.FormatError(ErrorMessages.ErrorCode.RequiredDataMissing);
             }
             bool? flag = request.GetBool("exactMatch");
             // The exactMatch flag defaults to true when absent.
             ElementCollection elements = ElementCollection.Find(text, (!(flag ?? true)) ? false : true, text2, text3);
             if (!elements.HasItems())
             {
-                return ErrorMessages.FormatError(ErrorMessages.ErrorCode.NothingFound);
+                return ErrorMessages.FormatError(ErrorMessages.ErrorCode.NoMatchingItem);
             }
             JsonObject result = new JsonObject();
             result.SetValue("elements", elements);
@@ -151,13 +151,13 @@ namespace ModelQueries
             string text = request.GetString("name");
             if (text == null)
             {
-                return ErrorMessages.FormatError(ErrorMessages.ErrorCode.MissingParameter);
+                return ErrorMessages.FormatError(ErrorMessages.ErrorCode.RequiredDataMissing);
             }
             bool? flag = request.GetBool("exactMatch");
             PackageCollection packages = PackageCollection.FindByName(text, flag ?? true);
             if (!packages.HasItems())
             {
-                return ErrorMessages.FormatError(ErrorMessages.ErrorCode.NothingFound);
+                return ErrorMessages.FormatError(ErrorMessages.ErrorCode.NoMatchingItem);
             }
             JsonObject result = new JsonObject();
             result.SetValue("packages", packages);
@@ -168,6 +168,29 @@ namespace ModelQueries
         /// The whole lookup fails with NothingFound as soon as one guid has no match; partial
         /// results are not returned.
         /// </summary>
+        /// <summary>
+        /// Each item is deleted on its own through ModelDeleter; a failure is reported with the
+        /// pending error and the rest still run.
+        /// </summary>
+        private static string Delete(JsonRequest request)
+        {
+            ResultReport report = new ResultReport();
+            foreach (JsonItem item in request.GetItems("itemInfo"))
+            {
+                string type = item["type"] ?? "";
+                int id = item.GetInt("id") ?? 0;
+                if (ModelDeleter.Delete(type, id, item["name"] ?? ""))
+                {
+                    report.AddSuccess(item["name"], type, id);
+                }
+                else
+                {
+                    report.AddFailureFromLastError(item["name"], id);
+                }
+            }
+            return report.ToJson();
+        }
+
         private static string FindByGuid(JsonRequest request)
         {
             JsonObject result = new JsonObject();
@@ -177,7 +200,7 @@ namespace ModelQueries
                 ElementReference element = ElementReference.FindByGuid(guid);
                 if (element == null)
                 {
-                    return ErrorMessages.FormatError(ErrorMessages.ErrorCode.NothingFound);
+                    return ErrorMessages.FormatError(ErrorMessages.ErrorCode.NoMatchingItem);
                 }
                 result.SetValue(guid, element);
             }

@@ -1,5 +1,4 @@
 using System;
-using System.Windows.Forms;
 using EA;
 
 namespace ModelQueries
@@ -61,7 +60,7 @@ namespace ModelQueries
                 ErrorMessages.SetError(ex);
                 return false;
             }
-            ErrorMessages.SetError(ErrorMessages.ErrorCode.UnknownItemType);
+            ErrorMessages.SetError(ErrorMessages.ErrorCode.UnsupportedType);
             return false;
         }
 
@@ -76,20 +75,20 @@ namespace ModelQueries
                 EA.Package package = RepositoryLookup.FindPackage(id);
                 if (package == null)
                 {
-                    ErrorMessages.SetError(ErrorMessages.ErrorCode.PackageNotFound);
+                    ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidPackageId);
                     return false;
                 }
                 else if (package.ParentID == 0)
                 {
                     // ParentID 0 marks a root package, which is refused rather than deleted.
-                    ErrorMessages.SetError(ErrorMessages.ErrorCode.RootPackage);
+                    ErrorMessages.SetError(ErrorMessages.ErrorCode.RootPackageDeleteForbidden);
                     return false;
                 }
 
                 EA.Package parentPackage = RepositoryLookup.FindPackage(package.ParentID);
                 if (parentPackage == null)
                 {
-                    ErrorMessages.SetError(ErrorMessages.ErrorCode.PackageNotFound);
+                    ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidPackageId);
                     return false;
                 }
 
@@ -117,7 +116,7 @@ namespace ModelQueries
                 return false;
             }
             // Reached when the parent exists but does not list the package among its children.
-            ErrorMessages.SetError(ErrorMessages.ErrorCode.PackageNotFound);
+            ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidPackageId);
             return false;
         }
 
@@ -128,7 +127,7 @@ namespace ModelQueries
                 EA.Diagram diagram = RepositoryLookup.FindDiagram(id);
                 if (diagram == null)
                 {
-                    ErrorMessages.SetError(ErrorMessages.ErrorCode.DiagramNotFound);
+                    ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidDiagramId);
                     return false;
                 }
 
@@ -138,7 +137,7 @@ namespace ModelQueries
                 EA.Collection diagrams = ((diagram.ParentID != 0) ? RepositoryLookup.FindElement(diagram.ParentID)?.Diagrams : RepositoryLookup.FindPackage(diagram.PackageID)?.Diagrams);
                 if (diagrams == null)
                 {
-                    ErrorMessages.SetError(ErrorMessages.ErrorCode.DiagramNotFound);
+                    ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidDiagramId);
                     return false;
                 }
 
@@ -161,7 +160,7 @@ namespace ModelQueries
                 ErrorMessages.SetError(ex);
                 return false;
             }
-            ErrorMessages.SetError(ErrorMessages.ErrorCode.DiagramNotFound);
+            ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidDiagramId);
             return false;
         }
 
@@ -172,7 +171,7 @@ namespace ModelQueries
                 EA.Element element = RepositoryLookup.FindElement(id);
                 if (element == null)
                 {
-                    ErrorMessages.SetError(ErrorMessages.ErrorCode.ElementNotFound);
+                    ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidElementId);
                     return false;
                 }
 
@@ -181,7 +180,7 @@ namespace ModelQueries
                 EA.Collection elements = ((element.ParentID != 0) ? RepositoryLookup.FindElement(element.ParentID)?.Elements : RepositoryLookup.FindPackage(element.PackageID)?.Elements);
                 if (elements == null)
                 {
-                    ErrorMessages.SetError(ErrorMessages.ErrorCode.ElementNotFound);
+                    ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidElementId);
                     return false;
                 }
 
@@ -204,7 +203,7 @@ namespace ModelQueries
                 ErrorMessages.SetError(ex);
                 return false;
             }
-            ErrorMessages.SetError(ErrorMessages.ErrorCode.ElementNotFound);
+            ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidElementId);
             return false;
         }
 
@@ -215,7 +214,7 @@ namespace ModelQueries
                 EA.Connector connector = RepositoryLookup.FindConnector(id);
                 if (connector == null)
                 {
-                    ErrorMessages.SetError(ErrorMessages.ErrorCode.ConnectorNotFound);
+                    ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidConnectorId);
                     return false;
                 }
 
@@ -227,7 +226,7 @@ namespace ModelQueries
                 EA.Element element = RepositoryLookup.FindElement(connector.ClientID);
                 if (element == null)
                 {
-                    ErrorMessages.SetError(ErrorMessages.ErrorCode.ConnectorNotFound);
+                    ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidConnectorId);
                     return false;
                 }
 
@@ -265,7 +264,7 @@ namespace ModelQueries
                 ErrorMessages.SetError(ex);
                 return false;
             }
-            ErrorMessages.SetError(ErrorMessages.ErrorCode.ConnectorNotFound);
+            ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidConnectorId);
             return false;
         }
 
@@ -276,7 +275,7 @@ namespace ModelQueries
                 EA.Attribute attribute = RepositoryLookup.FindAttribute(id);
                 if (attribute == null)
                 {
-                    ErrorMessages.SetError(ErrorMessages.ErrorCode.AttributeNotFound);
+                    ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidAttributeId);
                     return false;
                 }
 
@@ -284,7 +283,7 @@ namespace ModelQueries
                 EA.Element element = RepositoryLookup.FindElement(attribute.ParentID);
                 if (element == null)
                 {
-                    ErrorMessages.SetError(ErrorMessages.ErrorCode.AttributeNotFound);
+                    ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidAttributeId);
                     return false;
                 }
 
@@ -307,7 +306,7 @@ namespace ModelQueries
                 ErrorMessages.SetError(ex);
                 return false;
             }
-            ErrorMessages.SetError(ErrorMessages.ErrorCode.AttributeNotFound);
+            ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidAttributeId);
             return false;
         }
         private static bool DeleteOperation(int id)
@@ -317,7 +316,7 @@ namespace ModelQueries
                 EA.Method method = RepositoryLookup.FindMethod(id);
                 if (method == null)
                 {
-                    ErrorMessages.SetError(ErrorMessages.ErrorCode.OperationNotFound);
+                    ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidOperationId);
                     return false;
                 }
 
@@ -325,7 +324,7 @@ namespace ModelQueries
                 EA.Element element = RepositoryLookup.FindElement(method.ParentID);
                 if (element == null)
                 {
-                    ErrorMessages.SetError(ErrorMessages.ErrorCode.OperationNotFound);
+                    ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidOperationId);
                     return false;
                 }
 
@@ -348,7 +347,7 @@ namespace ModelQueries
                 ErrorMessages.SetError(ex);
                 return false;
             }
-            ErrorMessages.SetError(ErrorMessages.ErrorCode.OperationNotFound);
+            ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidOperationId);
             return false;
         }
 
@@ -357,7 +356,7 @@ namespace ModelQueries
             // An empty name is refused up front so it cannot match an unnamed parameter.
             if (name == "")
             {
-                ErrorMessages.SetError(ErrorMessages.ErrorCode.ItemNotFound);
+                ErrorMessages.SetError(ErrorMessages.ErrorCode.NameInvalid);
                 return false;
             }
 
@@ -368,7 +367,7 @@ namespace ModelQueries
                 EA.Method method = RepositoryLookup.FindMethod(id);
                 if (method == null)
                 {
-                    ErrorMessages.SetError(ErrorMessages.ErrorCode.OperationNotFound);
+                    ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidOperationId);
                     return false;
                 }
 
@@ -392,7 +391,7 @@ namespace ModelQueries
                 ErrorMessages.SetError(ex);
                 return false;
             }
-            ErrorMessages.SetError(ErrorMessages.ErrorCode.ItemNotFound);
+            ErrorMessages.SetError(ErrorMessages.ErrorCode.NameInvalid);
             return false;
         }
 
@@ -424,7 +423,7 @@ namespace ModelQueries
                 ErrorMessages.SetError(ex);
                 return false;
             }
-            ErrorMessages.SetError(ErrorMessages.ErrorCode.ItemNotFound);
+            ErrorMessages.SetError(ErrorMessages.ErrorCode.NameInvalid);
             return false;
         }
 
@@ -437,7 +436,7 @@ namespace ModelQueries
                 return DeleteTaggedValue(package.Element.TaggedValues, name);
             }
 
-            ErrorMessages.SetError(ErrorMessages.ErrorCode.PackageNotFound);
+            ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidPackageId);
             return false;
         }
 
@@ -449,7 +448,7 @@ namespace ModelQueries
                 return DeleteTaggedValue(element.TaggedValues, name);
             }
 
-            ErrorMessages.SetError(ErrorMessages.ErrorCode.ElementNotFound);
+            ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidElementId);
             return false;
         }
 
@@ -461,7 +460,7 @@ namespace ModelQueries
                 return DeleteTaggedValue(connector.TaggedValues, name);
             }
 
-            ErrorMessages.SetError(ErrorMessages.ErrorCode.ConnectorNotFound);
+            ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidConnectorId);
             return false;
         }
 
@@ -473,7 +472,7 @@ namespace ModelQueries
                 return DeleteTaggedValue(attribute.TaggedValues, name);
             }
 
-            ErrorMessages.SetError(ErrorMessages.ErrorCode.AttributeNotFound);
+            ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidAttributeId);
             return false;
         }
 
@@ -485,7 +484,7 @@ namespace ModelQueries
                 return DeleteTaggedValue(method.TaggedValues, name);
             }
 
-            ErrorMessages.SetError(ErrorMessages.ErrorCode.OperationNotFound);
+            ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidOperationId);
             return false;
         }
     }

@@ -31,7 +31,7 @@ namespace ModelQueries
         private int packageId;
         private int? parentId;
         private int? classifierId;
-        private DiagramPosition position;
+        private Bounds position;
 
         /// <summary>
         /// Element ID (stored in EA repository)
@@ -221,7 +221,7 @@ namespace ModelQueries
         /// Position in the diagram
         /// </summary>
         [JsonPropertyName("position in the current diagram")]
-        public DiagramPosition Position
+        public Bounds Position
         {
             get
             {
@@ -318,7 +318,7 @@ namespace ModelQueries
                 return null;
             }
 
-            if (cz.aug(underscoredPp_type))
+            if (UniqueTypeRegistry.IsUniqueType(underscoredPp_type))
             {
                 // ステレオタイプ指定の場合はElementキャッシュから検索
                 foreach (ModelElement element in ElementCollection.Find(name, true))
@@ -678,11 +678,11 @@ namespace ModelQueries
             NameCache.Set(this.ElementGuid, this.Name);
 
             // ステレオタイプの書き換え
-            TaggedValueQuery stereotypes = TaggedValueQuery.asn("Stereotypes", "element property", "", this.ElementGuid);
+            StereotypeInfo stereotypes = StereotypeInfo.Find("Stereotypes", "element property", "", this.ElementGuid);
 
             if (stereotypes != null)
             {
-                DelimitedSet sa = stereotypes.aso();
+                DelimitedSet sa = stereotypes.ParseStereotypes();
                 this.Stereotypes = NullableConverter.EmptyToNull(sa.ToString());
                 string stereotype = sa.FirstOrDefault() ?? "";
                 if (stereotype.Contains("::"))
@@ -703,12 +703,12 @@ namespace ModelQueries
 
             if (this.callClassifierGuid != "")
             {
-                ClassifierInfo classifierRef = new ClassifierInfo(this.callClassifierGuid);
+                Operation classifierRef = new Operation(this.callClassifierGuid);
 
-                if (classifierRef.bcn != 0)
+                if (classifierRef.OperationId != 0)
                 {
-                    this.ClassifierId =  classifierRef.bcn;
-                    this.ClassifierName = classifierRef.bco;
+                    this.ClassifierId =  classifierRef.OperationId;
+                    this.ClassifierName = classifierRef.Name;
                 }
             }
 
@@ -815,9 +815,9 @@ namespace ModelQueries
         /// <summary>
         /// EA.Attribute
         /// </summary>
-        internal AttributeQuery AttributesQuery()
+        internal AttributeCollection AttributesQuery()
         {
-            return new AttributeQuery(string.Format("WHERE Object_ID = {0} ORDER BY Pos, Name", this.ElementId));
+            return new AttributeCollection(string.Format("WHERE Object_ID = {0} ORDER BY Pos, Name", this.ElementId));
         }
 
         /// <summary>
@@ -867,7 +867,7 @@ namespace ModelQueries
 
                 if (this.repositoryElement.Locked)
                 {
-                    ErrorMessages.SetError(ErrorMessages.ErrorCode.ElementLocked);
+                    ErrorMessages.SetError(ErrorMessages.ErrorCode.TargetLocked);
                     return false;
                 }
 
@@ -977,7 +977,7 @@ namespace ModelQueries
                 {
                     if (!SqlQueryResult.ExecuteSql(string.Format("UPDATE t_object SET {0} WHERE Object_ID = {1}", extendField, this.ElementId)))
                     {
-                        ErrorMessages.SetError(ErrorMessages.ErrorCode.SqlFailed);
+                        ErrorMessages.SetError(ErrorMessages.ErrorCode.UpdateFailed);
                         this.SaveError = "The type (classifier) could not be saved. " + ErrorMessages.TakeError();
                     }
                 }
@@ -1035,7 +1035,7 @@ namespace ModelQueries
             }
         }
 
-        public Connector2 CreateConnector(string type, int? linkRefID)
+        public ConnectorModel CreateConnector(string type, int? linkRefID)
         {
             if (type == null || !linkRefID.HasValue)
             {
@@ -1046,7 +1046,7 @@ namespace ModelQueries
             {
                 this.LoadById(this.ElementId);
 
-                Connector2 connector = new Connector2(this.repositoryElement.Connectors, type);
+                ConnectorModel connector = new ConnectorModel(this.repositoryElement.Connectors, type);
                 // The given reference ID goes on one connector end and this element on the other.
                 connector.bdt.bek = linkRefID.Value;
                 connector.bdu.bek = this.ElementId;
@@ -1133,14 +1133,14 @@ namespace ModelQueries
             return new OperationCollection(this.repositoryElement.Methods);
         }
 
-        internal AttributeQuery GetAttributes()
+        internal AttributeCollection GetAttributes()
         {
             if (this.repositoryElement == null)
             {
                 return null;
             }
 
-            return new AttributeQuery(this.repositoryElement.Attributes);
+            return new AttributeCollection(this.repositoryElement.Attributes);
         }
 
         internal bool IsRequirement()
@@ -1296,7 +1296,7 @@ namespace ModelQueries
         {
             if (this.repositoryElement == null)
             {
-                ErrorMessages.SetError(ErrorMessages.ErrorCode.ElementNotFound);
+                ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidElementId);
                 return false;
             }
 
@@ -1307,7 +1307,7 @@ namespace ModelQueries
                 DiagramInfo diagram = new DiagramInfo(compositeID);
                 if (!diagram.HasId() || diagram.Guid == "")
                 {
-                    ErrorMessages.SetError(ErrorMessages.ErrorCode.DiagramNotFound);
+                    ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidDiagramId);
                     return false;
                 }
 
@@ -1345,7 +1345,7 @@ namespace ModelQueries
             DiagramInfo diagram = new DiagramInfo(diagramID);
             if (!diagram.HasId())
             {
-                ErrorMessages.SetError(ErrorMessages.ErrorCode.DiagramNotFound);
+                ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidDiagramId);
                 return false;
             }
 
@@ -1378,7 +1378,7 @@ namespace ModelQueries
 
             if (this.AppliedFormat.BorderWidth != null)
             {
-                this.repositoryElement.SetAppearance(1, 3, this.AppliedFormat.BorderWidth.azr);
+                this.repositoryElement.SetAppearance(1, 3, this.AppliedFormat.BorderWidth.Width);
             }
         }
     }

@@ -65,6 +65,15 @@ namespace ModelQueries
 			}
 		}
 
+		/// <summary>
+		/// The t_xref row with the given name, type, behavior and client, or null when there is none.
+		/// </summary>
+		public static StereotypeInfo Find(string name, string type, string behavior, string client)
+		{
+			StringPairList row = new SqlQueryResult("SELECT Name AS NM, Type AS TP, Behavior AS BE, Description AS DE FROM t_xref WHERE Name = @p0 AND Type = @p1 AND Behavior = @p2 AND Client = @p3", name, type, behavior, client).GetFirstRow();
+			return (row == null) ? null : new StereotypeInfo(row);
+		}
+
 		public DelimitedSet ParseStereotypes()
 		{
 			DelimitedSet stereotypes = new DelimitedSet("", ',');
@@ -153,6 +162,14 @@ namespace ModelQueries
 			if (!flag)
 			{
 				this.ids.Add(i);
+			}
+		}
+
+		public void AddRange(IdSet other)
+		{
+			foreach (int id in other)
+			{
+				this.Add(id);
 			}
 		}
 
@@ -265,11 +282,26 @@ namespace ModelQueries
 			}
 		}
 
+		[JsonPropertyName("height")]
+		public int Height
+		{
+			get
+			{
+				return this.height;
+			}
+			set
+			{
+				this.height = value;
+			}
+		}
+
 		private int x;
 
 		private int y;
 
 		private int width;
+
+		private int height;
 	}
 
 	internal class IdValueMap : IEnumerable<int>, IEnumerable
@@ -305,18 +337,27 @@ namespace ModelQueries
 
 		public static void SetType(string name)
 		{
-			// atw runs only when switching from one non-empty type to a different one. It does not
+			// Reset runs only when switching from one non-empty type to a different one. It does not
 			// run on the first set or when the same name is set again.
 			bool flag = TypeListState.currentType != "" && TypeListState.currentType != name;
 			if (flag)
 			{
-				TypeListState.atw();
+				TypeListState.Reset();
 				TypeListState.currentType = name;
 			}
 			else
 			{
 				TypeListState.currentType = name;
 			}
+		}
+
+		/// <summary>
+		/// Empties the caches that outlive a command, so the next reads see the model as it is now.
+		/// </summary>
+		public static void Reset()
+		{
+			NameCache.Reload();
+			PackageCollection.ResetIndex();
 		}
 	}
 

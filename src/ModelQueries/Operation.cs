@@ -293,7 +293,7 @@ internal class Operation
 					// unknown id fails before the parameter is changed.
 					if (!NameCache.TryGetName((int)returnValueTypeID, out string elementType))
 					{
-						ErrorMessages.SetError(ErrorCode.BAD_VALUE);
+						ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidElementId);
 						return false;
 					}
 
@@ -333,7 +333,7 @@ internal class Operation
 			{
 				// No parameter sits at operationIndex, and either no name was given or the index
 				// is not -1. A new parameter is appended only for index -1 with a name.
-				ErrorMessages.SetError(ErrorCode.BAD_PARAM);
+				ErrorMessages.SetError(ErrorMessages.ErrorCode.ParameterInvalid);
 				return false;
 			}
 
@@ -410,7 +410,7 @@ internal class Operation
 				// The repository's last error text is logged and passed to ErrorMessages, with
 				// BAD_TABLE as the other code.
 				Logger.WriteError("Operation.Update", this.method.GetLastError());
-				ErrorMessages.SetErrorOrDefault(this.method.GetLastError(), ErrorCode.BAD_TABLE);
+				ErrorMessages.SetErrorOrDefault(this.method.GetLastError(), ErrorMessages.ErrorCode.UpdateFailed);
 				return false;
 			}
 

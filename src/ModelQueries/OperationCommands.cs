@@ -13,7 +13,7 @@ namespace ModelQueries
         {
             OperationCollection adapter = parent.GetMethods();
             if (adapter == null)
-                return ErrorMessages.FormatError(ErrorMessages.ErrorCode.ElementNotFound);
+                return ErrorMessages.FormatError(ErrorMessages.ErrorCode.InvalidElementId);
 
             ResultReport report = new ResultReport();
             MessageOrder pos = adapter.BuildPositionMap();
@@ -46,7 +46,7 @@ namespace ModelQueries
             int? oid = info.GetInt("operationID");
             string alias = info["name"];
 
-            ClassifierInfo operation;
+            Operation operation;
             // A missing or zero operationID means create, which needs a name; otherwise the
             // operation is looked up by id.
             if (oid == null || oid.Value == 0)
@@ -54,7 +54,7 @@ namespace ModelQueries
                 oid = 0;
                 if (string.IsNullOrEmpty(alias))
                 {
-                    report.AddFailureWithCode(alias, ErrorMessages.ErrorCode.OperationNotFound, oid);
+                    report.AddFailureWithCode(alias, ErrorMessages.ErrorCode.InvalidOperationId, oid);
                     return;
                 }
                 operation = adapter.AddOperation(alias);
@@ -64,23 +64,23 @@ namespace ModelQueries
                 operation = adapter.FindByMethodId(oid);
             }
 
-            if (operation == null || !operation.IsValid())
+            if (operation == null || !operation.HasMethod())
             {
-                report.AddFailureWithCode(alias, ErrorMessages.ErrorCode.OperationNotFound, oid);
+                report.AddFailureWithCode(alias, ErrorMessages.ErrorCode.InvalidOperationId, oid);
                 return;
             }
 
             int? rid = info.GetInt("returnTypeElementID");
             // A return type element id sets classifier and type name together; an unknown id fails
             // the item unsaved.
-            if (rid.HasValue && rid.Value != 0 && rid.Value != operation.ReturnClassifierId)
+            if (rid.HasValue && rid.Value != 0 && rid.Value != operation.ClassifierId)
             {
                 if (!NameCache.TryGetName(rid.Value, out string typx))
                 {
-                    report.AddFailureWithCode(alias ?? operation.Name, ErrorMessages.ErrorCode.ElementNotFound, oid);
+                    report.AddFailureWithCode(alias ?? operation.Name, ErrorMessages.ErrorCode.InvalidElementId, oid);
                     return;
                 }
-                operation.ReturnClassifierId = rid.Value;
+                operation.ClassifierId = rid.Value;
                 operation.ReturnType = typx;
             }
             else
@@ -88,7 +88,7 @@ namespace ModelQueries
                 // Zero clears the return classifier link; returnType text is then taken from the
                 // request when given.
                 if (rid == 0)
-                    operation.ReturnClassifierId = null;
+                    operation.ClassifierId = null;
                 operation.ReturnType = info["returnType"] ?? operation.ReturnType;
             }
 
@@ -105,9 +105,9 @@ namespace ModelQueries
             else
                 operation.Position = order ?? operation.Position;
 
-            if (!operation.Save())
+            if (!operation.Update())
             {
-                report.AddFailureFromLastError(operation.Name, operation.MethodId);
+                report.AddFailureFromLastError(operation.Name, operation.OperationId);
                 return;
             }
 
@@ -116,22 +116,22 @@ namespace ModelQueries
 
             if (order != null && order.Value != -1)
             {
-                pos.InsertAt(order.Value, operation.MethodId);
+                pos.InsertAt(order.Value, operation.OperationId);
             }
 
-            CommandUtil.ApplyStyleIfNeeded(info, operation.SetTaggedValue, report, operation.Name, operation.MethodId);
+            CommandUtil.ProcessTaggedValues(info, operation.HasTaggedValue, report, operation.Name, operation.OperationId);
 
             // Parameters are applied after the operation is saved; a missing order is passed as
             // -1, and each failure is reported without stopping the operation's success entry.
             foreach (JsonItem par in info.GetItems("parameters"))
             {
-                if (!operation.SetParameter(par.GetInt("order") ?? -1, par["name"], par["type"], par.GetInt("typeElementID"), par["description"]))
+                if (!operation.AddOrUpdateParameter(par.GetInt("order") ?? -1, par["name"], par["type"], par.GetInt("typeElementID"), par["description"]))
                 {
                     report.AddFailureFromLastError(par["name"], par.GetInt("order"));
                 }
             }
 
-            report.AddSuccess(operation.Name, null, operation.MethodId);
+            report.AddSuccess(operation.Name, null, operation.OperationId);
         }
     }
 }

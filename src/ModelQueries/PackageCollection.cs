@@ -13,10 +13,19 @@ namespace ModelQueries
             {
                 return;
             }
-            foreach (StringPairList item in new SqlQueryResult("SELECT t_package.Name AS NM, t_package.Package_ID AS PC, t_package.Parent_ID AS PA FROM t_package " + filter).GetRows())
+            foreach (StringPairList item in new SqlQueryResult("SELECT t_package.Name AS NM, t_package.Package_ID AS PC, t_package.Parent_ID AS PA FROM t_package " + filter).EnumerateRows())
             {
                 AddPackage(new PackageEntry(item));
             }
+        }
+
+        /// <summary>
+        /// Entries without a package are left out.
+        /// </summary>
+        public void AddPackage(PackageEntry package)
+        {
+            if (package == null || !package.HasData()) return;
+            Add(package);
         }
 
         public bool HasItems()
@@ -60,7 +69,7 @@ namespace ModelQueries
                 return;
             }
             packageCache = new System.Collections.Generic.Dictionary<int, PackageEntry>();
-            foreach (StringPairList item in new SqlQueryResult("SELECT t_package.Name AS NM, t_package.Package_ID AS PC, t_package.Parent_ID AS PA FROM t_package").GetRows())
+            foreach (StringPairList item in new SqlQueryResult("SELECT t_package.Name AS NM, t_package.Package_ID AS PC, t_package.Parent_ID AS PA FROM t_package").EnumerateRows())
             {
                 PackageEntry package = new PackageEntry(item);
                 packageCache.Add(package.PackageId, package);

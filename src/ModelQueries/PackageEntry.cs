@@ -112,7 +112,7 @@ namespace ModelQueries {
         }
         internal string GetGuid() { return package.PackageGUID; }
         internal bool SaveChanges(string? name, string? notes, int? parentId, string? stereotype) {
-            if (package == null) { ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidPackage); return false; }
+            if (package == null) { ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidPackageId); return false; }
             try {
                 var isUpdate = !isNewPackage;
                 parentId = NullableConverter.ZeroToNull(parentId);
@@ -120,10 +120,10 @@ namespace ModelQueries {
                 // only run for a real, different parent.
                 if (parentId != null && parentId != package.ParentID) {
                     // A package cannot be made its own parent.
-                    if (parentId == PackageId) { ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidPackage); return false; }
+                    if (parentId == PackageId) { ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidPackageInfo); return false; }
                     // The new parent must resolve to an existing package before any field is
                     // written.
-                    if (!(new PackageEntry(parentId).HasData())) { ErrorMessages.SetError(ErrorMessages.ErrorCode.PackageNotFound); return false; }
+                    if (!(new PackageEntry(parentId).HasData())) { ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidPackageId); return false; }
                 }
                 package.Name = name ?? package.Name;
                 package.Notes = notes ?? package.Notes;
@@ -131,7 +131,7 @@ namespace ModelQueries {
                 package.StereotypeEx = stereotype ?? package.StereotypeEx;
                 // On a failed Update the fields have already been assigned on the package object
                 // but the entry's own properties keep their old values.
-                if (!package.Update()) { Logger.WriteError("Package.Update", package.GetLastError()); ErrorMessages.SetErrorOrDefault(package.GetLastError(), ErrorMessages.ErrorCode.InvalidPackage); return false; }
+                if (!package.Update()) { Logger.WriteError("Package.Update", package.GetLastError()); ErrorMessages.SetErrorOrDefault(package.GetLastError(), ErrorMessages.ErrorCode.UpdateFailed); return false; }
                 ModifyLog.LogChange("Package", package.PackageID, isUpdate);
                 isNewPackage = false;
                 // Refreshed after Update because a new package only receives its ID once saved.

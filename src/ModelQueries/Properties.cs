@@ -41,7 +41,7 @@ namespace ModelQueries
             SqlQueryResult query = new SqlQueryResult(sql);
             if (!query.HasRows()) return;
 
-            foreach (StringPairList row in query.GetRows())
+            foreach (StringPairList row in query.EnumerateRows())
             {
                 AddProperty(new Property(
                     row.GetText("NM", ""),

@@ -125,7 +125,7 @@ namespace ModelQueries
         {
             if (collection == null)
             {
-                ErrorMessages.SetError(ErrorMessages.ErrorCode.ArgumentError);
+                ErrorMessages.SetError(ErrorMessages.ErrorCode.ParameterInvalid);
                 return false;
             }
 
@@ -136,7 +136,7 @@ namespace ModelQueries
         {
             if (collection == null)
             {
-                ErrorMessages.SetError(ErrorMessages.ErrorCode.ArgumentError);
+                ErrorMessages.SetError(ErrorMessages.ErrorCode.ParameterInvalid);
                 return false;
             }
 
@@ -205,7 +205,7 @@ namespace ModelQueries
                 }
 
                 // Update persists the change; on failure the model's own error text is reported,
-                // with ArgumentError as fallback.
+                // with UpdateFailed as fallback.
                 if (tag.Update())
                 {
                     return true;
@@ -214,14 +214,14 @@ namespace ModelQueries
                 {
                     string msg = tag.GetLastError();
                     Logger.WriteError("Property.Set", msg);
-                    ErrorMessages.SetErrorOrDefault(msg, ErrorMessages.ErrorCode.ArgumentError);
+                    ErrorMessages.SetErrorOrDefault(msg, ErrorMessages.ErrorCode.UpdateFailed);
                     return false;
                 }
             }
             catch (Exception e)
             {
                 Logger.WriteError("Property.Set", e);
-                ErrorMessages.SetError(ErrorMessages.ErrorCode.ArgumentError);
+                ErrorMessages.SetError(ErrorMessages.ErrorCode.ParameterInvalid);
                 return false;
             }
         }
@@ -230,7 +230,7 @@ namespace ModelQueries
         {
             if (element == null)
             {
-                ErrorMessages.SetError(ErrorMessages.ErrorCode.ArgumentError);
+                ErrorMessages.SetError(ErrorMessages.ErrorCode.UpdateFailed);
                 return false;
             }
 
@@ -282,7 +282,7 @@ namespace ModelQueries
                         {
                             string msg = element.GetLastError();
                             Logger.WriteError("Property.Set(CustomProperty)", msg);
-                            ErrorMessages.SetErrorOrDefault(msg, ErrorMessages.ErrorCode.ArgumentError);
+                            ErrorMessages.SetErrorOrDefault(msg, ErrorMessages.ErrorCode.UpdateFailed);
                             return false;
                         }
                     }
@@ -290,7 +290,7 @@ namespace ModelQueries
             } catch (Exception e)
             {
                 Logger.WriteError("Property.Set(CustomProperty)", e);
-                ErrorMessages.SetError(ErrorMessages.ErrorCode.ArgumentError);
+                ErrorMessages.SetError(ErrorMessages.ErrorCode.ParameterInvalid);
                 return false;
             }
 

@@ -27,7 +27,7 @@ namespace ModelQueries
         [JsonPropertyName("scope")] public string Scope {
             get;
             set;
-        } = Defaults.SemantIsProperty;
+        } = Defaults.DefaultScope;
 
         private ScopedColor(int? r, int? g, int? b, string scope)
         {
@@ -41,7 +41,7 @@ namespace ModelQueries
             Red = (int) r;
             Green = g.GetValueOrDefault();
             Blue = b.GetValueOrDefault();
-            Scope = scope ?? Defaults.SemantIsProperty;
+            Scope = scope ?? Defaults.DefaultScope;
         }
 
         public static ScopedColor Create(int val, int? g, int? b, string scope)

@@ -73,6 +73,42 @@ namespace ModelQueries
             }
         }
 
+        /// <summary>
+        /// Runs a SELECT whose values are bound as parameters @p0, @p1, ... on the repository's
+        /// SQLite file, the one ExecuteSql writes through, and holds its rows as an SQLQuery reply.
+        /// </summary>
+        public SqlQueryResult(string sql, params object[] values)
+        {
+            try
+            {
+                var doc = new XmlDocument();
+                _data = doc.AppendChild(doc.CreateElement("EADATA")).AppendChild(doc.CreateElement("Dataset_0")).AppendChild(doc.CreateElement("Data"));
+                using var conn = new SQLiteConnection("Data Source=" + EaReader.ActiveRepository.ConnectionString + ";Version=3;");
+                conn.Open();
+                using var cmd = conn.CreateCommand();
+                cmd.CommandText = sql;
+                for (int i = 0; i < values.Length; i++)
+                {
+                    cmd.Parameters.AddWithValue("@p" + i, values[i]);
+                }
+                using var reader = cmd.ExecuteReader();
+                while (reader.Read())
+                {
+                    XmlNode row = _data.AppendChild(doc.CreateElement("Row"));
+                    for (int i = 0; i < reader.FieldCount; i++)
+                    {
+                        row.AppendChild(doc.CreateElement(reader.GetName(i))).InnerText = System.Convert.ToString(reader.GetValue(i), System.Globalization.CultureInfo.InvariantCulture);
+                    }
+                }
+            }
+            catch (System.Exception e)
+            {
+                HasError = true;
+                Logger.WriteLog("SQLQuery.Error", e);
+                Logger.WriteLog("SQLQuery.SQL", sql);
+            }
+        }
+
         public bool HasRows()
         {
             if (_data == null)
@@ -104,7 +140,7 @@ namespace ModelQueries
             {
                 if (int.TryParse(n.InnerText, out var parentId))
                 {
-                    buf.Append(parentId);
+                    buf.Add(parentId);
                 }
             }
 
@@ -168,6 +204,18 @@ namespace ModelQueries
                     ord.Add(row.Name.ToUpper(), row.InnerText);
                 }
                 yield return ord;
+            }
+        }
+
+        /// <summary>
+        /// The rows of GetRows in a form that foreach takes.
+        /// </summary>
+        public IEnumerable<StringPairList> EnumerateRows()
+        {
+            using var rows = GetRows();
+            while (rows.MoveNext())
+            {
+                yield return rows.Current;
             }
         }
 

@@ -4,29 +4,29 @@ namespace ModelQueries
     {
         public static ElementStyle BuildElementStyle(JsonItem item, bool isDefault)
         {
-            string scope = Defaults.GetScope(isDefault);
+            string scope = Defaults.ScopeFromFlag(isDefault);
             return new ElementStyle(
-                ToColor(item.GetItem("borderColor"), scope),
-                ToColor(item.GetItem("backgroundColor"), scope),
-                ToColor(item.GetItem("textColor"), scope),
+                ToColor(item.GetObject("borderColor"), scope),
+                ToColor(item.GetObject("backgroundColor"), scope),
+                ToColor(item.GetObject("textColor"), scope),
                 BorderWidth.Create(item.GetInt("borderWidth"), scope, true));
         }
 
         /// <summary>
         /// A missing style diagramID becomes -1, which selects the default-scope line style.
         /// </summary>
-        public static void ApplyDiagramStyle(Connector2 connector, JsonItem item)
+        public static void ApplyDiagramStyle(ConnectorModel connector, JsonItem item)
         {
-            JsonItem style = item.GetItem("style");
+            JsonItem style = item.GetObject("style");
             int diagramID = style.GetInt("diagramID") ?? -1;
-            connector.SetLineStyle(BuildLineStyle(style, diagramID == -1), diagramID);
+            connector.ApplyStyle(BuildLineStyle(style, diagramID == -1), diagramID);
         }
 
         private static LineStyle BuildLineStyle(JsonItem item, bool isDefault)
         {
-            string scope = Defaults.GetScope(isDefault);
+            string scope = Defaults.ScopeFromFlag(isDefault);
             return new LineStyle(
-                ToColor(item.GetItem("lineColor"), scope),
+                ToColor(item.GetObject("lineColor"), scope),
                 BorderWidth.Create(item.GetInt("width"), scope, true));
         }
 

@@ -22,7 +22,7 @@ namespace ModelQueries
                 case "UI.GetCurrent": return GetSelection();
                 default:
                     Logger.WriteError("EAReader.Execute", "NotImplemented: " + cmd);
-                    return ErrorMessages.FormatError(ErrorMessages.ErrorCode.NotImplemented);
+                    return ErrorMessages.FormatError(ErrorMessages.ErrorCode.ToolNotImplemented);
             }
         }
 
@@ -33,7 +33,7 @@ namespace ModelQueries
             // properties object.
             if (!diagram.HasId())
             {
-                return ErrorMessages.FormatError(ErrorMessages.ErrorCode.NoCurrentDiagram);
+                return ErrorMessages.FormatError(ErrorMessages.ErrorCode.NoDiagramOpened);
             }
             else
             {

@@ -25,7 +25,7 @@ namespace ModelQueries
         private BorderWidth(int? _width, string _scope)
         {
             Width = _width ?? 1;
-            Scope = _scope ?? Defaults.EASTRING_Default;
+            Scope = _scope ?? Defaults.DefaultScope;
 
         }
         /// <summary>
@@ -156,7 +156,7 @@ namespace ModelQueries
         /// </summary>
         public ElementStyle(int _linkColor, int _gfcolor, int _fontColor, int _lwidth, bool _addkey) // dbを直接読んでインスタンス生成するコンストラクタ
         {
-            string scope = Defaults.Get_EACOLOR_EASTRING(_addkey);
+            string scope = Defaults.ScopeFromFlag(_addkey);
 
             BorderColor = ScopedColor.FromPacked(_linkColor, scope);
             BackgroundColor = ScopedColor.FromPacked(_gfcolor, scope);
@@ -179,7 +179,7 @@ namespace ModelQueries
         /// </summary>
         public ElementStyle(string _attr) // 属性情報をdbから読んでインスタンス生成するコンストラクタ
         {
-            string scope = Defaults.Get_EACOLOR_EASTRING(false);
+            string scope = Defaults.ScopeFromFlag(false);
 
             foreach (string buf in _attr.Split(';')) // 1つめのネストループ ｛｝で囲われたデータをbufにsplit
             {
@@ -224,7 +224,7 @@ namespace ModelQueries
             if (!eaSQL.HasRows()) { return; }
             // The scope flag is true here, unlike the attribute-string constructor, which passes
             // false.
-            string scope = Defaults.Get_EACOLOR_EASTRING(true);
+            string scope = Defaults.ScopeFromFlag(true);
             StringPairList obj = eaSQL.GetFirstRow();
 
             BorderColor = ScopedColor.FromPacked(obj.GetInt("DCLR", 0), scope);
@@ -412,6 +412,11 @@ namespace ModelQueries
     {
         private string m_startEnum;
         private string m_endEnum;
+        public string From
+        {
+            get { return m_startEnum; }
+            private set { m_startEnum = value; }
+        }
         public string To
         {
             get { return m_endEnum; }

@@ -86,8 +86,8 @@ namespace Sequencing
             SupplierId = connector.SupplierID;
             // Flagged only when element 3 is exactly "1"; asynchronous when element 0 contains
             // "Asynchronous".
-            IsFlagged = connector[3] == "1";
-            IsAsynchronous = connector[0].Contains("Asynchronous");
+            IsFlagged = connector.MiscData[3] == "1";
+            IsAsynchronous = connector.MiscData[0].Contains("Asynchronous");
             SequenceNo = connector.SequenceNo;
             // A missing style key yields "", never null.
             Parameters = GetStyleValue(connector, "paramsDlg");
@@ -109,12 +109,12 @@ namespace Sequencing
         }
 
         /// <summary>
-        /// connector[1] is read as ';'-separated key=value pairs; pairs without '=' are ignored and
+        /// connector.MiscData[1] is read as ';'-separated key=value pairs; pairs without '=' are ignored and
         /// the first matching key wins.
         /// </summary>
         private string GetStyleValue(Connector connector, string key)
         {
-            foreach (string pair in connector[1].Split(';'))
+            foreach (string pair in connector.MiscData[1].Split(';'))
             {
                 if (pair.Contains("="))
                 {

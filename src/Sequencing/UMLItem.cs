@@ -8,11 +8,11 @@ namespace Sequencing
     /// Entries enumerate in ascending sequence order; a clashing sequence number is moved up to the
     /// next free one rather than rejected.
     /// </summary>
-    internal class EntryCollection : System.Collections.Generic.IEnumerable<Entry>
+    internal class EntryCollection : System.Collections.Generic.IEnumerable<DiagramItem>
 	{
-        private readonly System.Collections.Generic.SortedList<int, Entry> _list = new System.Collections.Generic.SortedList<int, Entry>();
+        private readonly System.Collections.Generic.SortedList<int, DiagramItem> _list = new System.Collections.Generic.SortedList<int, DiagramItem>();
 
-		public void AddAtFreeIndex(int seq, Entry node)
+		public void AddAtFreeIndex(int seq, DiagramItem node)
 		{
 			while (true)
 			{
@@ -28,7 +28,7 @@ namespace Sequencing
 			}
 		}
 
-        public System.Collections.Generic.IEnumerator<Entry> GetEnumerator()
+        public System.Collections.Generic.IEnumerator<DiagramItem> GetEnumerator()
 		{
 			return _list.Values.GetEnumerator();
 		}
@@ -44,9 +44,9 @@ namespace Sequencing
     /// </summary>
     internal class DescendingEntryCollection
     {
-        private readonly SortedList<int, Entry> _list = new SortedList<int, Entry>();
+        private readonly SortedList<int, DiagramItem> _list = new SortedList<int, DiagramItem>();
 
-        public void AddAtFreeNegativeIndex(int seq, Entry node)
+        public void AddAtFreeNegativeIndex(int seq, DiagramItem node)
         {
             while (true)
             {
@@ -62,12 +62,12 @@ namespace Sequencing
             }
         }
 
-        public IEnumerable<KeyValuePair<int, Entry>> EnumerateReversed()
+        public IEnumerable<KeyValuePair<int, DiagramItem>> EnumerateReversed()
 		{
 			return _list.Reverse();
 		}
 
-        public IEnumerator<Entry> GetEntries()
+        public IEnumerator<DiagramItem> GetEntries()
         {
             return _list.Values.GetEnumerator();
         }
