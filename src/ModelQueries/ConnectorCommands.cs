@@ -41,7 +41,7 @@ namespace ModelQueries
           (element, json) =>
           {
             json.SetValue("properties", element);
-            json.SetValue("tagged values", element.GetTaggedValues());
+            json.SetValue("tagged values", element.GetProperties());
           });
     }
     private static string Create(JsonRequest request)

@@ -400,7 +400,7 @@ namespace ModelQueries
             {
                 element.SetAsAction("CallOperation");
                 Operation classifier = new Operation(element.ClassifierId ?? 0);
-                string actionGuid = classifier.IsValid() ? classifier.GetGuid() : null;
+                string actionGuid = classifier.HasMethod() ? classifier.GetGuid() : null;
                 element.ClassifierId = null;
                 return actionGuid;
             }

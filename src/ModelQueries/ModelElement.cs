@@ -1048,8 +1048,8 @@ namespace ModelQueries
 
                 ConnectorModel connector = new ConnectorModel(this.repositoryElement.Connectors, type);
                 // The given reference ID goes on one connector end and this element on the other.
-                connector.bdt.bek = linkRefID.Value;
-                connector.bdu.bek = this.ElementId;
+                connector.TargetProperties.ElementId = linkRefID.Value;
+                connector.SourceProperties.ElementId = this.ElementId;
 
                 return connector;
             }
