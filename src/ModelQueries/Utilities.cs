@@ -53,7 +53,7 @@ namespace ModelQueries
         }
 
         /// <summary>
-        /// The inverse of ToDirectionLabel: labels, enum names or codes become lower-case keywords,
+        /// The inverse of ToDirectionLabel: labels, keywords, enum names or codes become lower-case keywords,
         /// and reverse swaps the one-way results.
         /// </summary>
         public static string? ToDirectionKeyword(string? direction, bool reverse)
@@ -90,6 +90,9 @@ namespace ModelQueries
                 "FromSourceToTarget" => text,
                 "FromTargetToSource" => text2,
                 "BothDirection" => "both direction",
+                "from source to target" => text,
+                "from target to source" => text2,
+                "both direction" => "both direction",
                 _ => "unspecified",
             };
         }

@@ -1,4 +1,5 @@
 // Stand-in for EA's automation API: Connector (t_connector) with its ConnectorEnd, ConnectorTag and Property.
+using System;
 namespace EA
 {
     /// <summary>
@@ -176,12 +177,20 @@ namespace EA
         public Collection Properties => new Collection(() => new object[] { new Property("IsReturn", row, "PDATA4") });
 
         /// <summary>
-        /// Stores the connector and adds links on the diagrams that show both of its ends.
+        /// Stores the connector and adds links on the diagrams that show both of its ends. Both ends
+        /// must be existing elements.
         /// </summary>
         public bool Update()
         {
             bool saved = row.Save(connection =>
             {
+                foreach (int end in new[] { ClientID, SupplierID })
+                {
+                    if (Sql.Int(Sql.Scalar(connection, "SELECT COUNT(*) FROM t_object WHERE Object_ID = @p0", end)) == 0)
+                    {
+                        throw new InvalidOperationException($"The connector end element {end} does not exist.");
+                    }
+                }
                 if (stereotypes != null)
                 {
                     Xref.WriteStereotypes(connection, ConnectorGUID, "connector property", stereotypes);
