@@ -419,7 +419,7 @@ namespace ModelQueries
                 case "calloperationaction":
                     this.elementType = "Action";
                     this.metaType = "CallOperationAction";
-                    this.actionKind = "CallBehavior";
+                    this.actionKind = "CallOperation";
                     break;
                 default:
                     this.elementType = EaReader.SwitchSysmlVersion(actual_type, false);
@@ -1145,7 +1145,7 @@ namespace ModelQueries
 
         internal bool IsRequirement()
         {
-            return this.elementType == "SysML1.4::Requirement";
+            return EaReader.SwitchSysmlVersion(this.elementType, false) == "SysML1.4::Requirement";
         }
 
         /// <summary>
