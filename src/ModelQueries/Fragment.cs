@@ -42,7 +42,7 @@ namespace ModelQueries
             Kind = fragment.KindLabel,
             Name = NullableConverter.EmptyToNull(fragment.ElementName),
             ElementId = fragment.ElementId,
-            Operands = fragment.Select(operand => new Fragment { Name = operand.Name, Items = ToModels(operand) }).ToList()
+            Operands = fragment.Select(operand => new Fragment { Name = NullableConverter.EmptyToNull(operand.Name), Items = ToModels(operand) }).ToList()
           });
       }
       return models;

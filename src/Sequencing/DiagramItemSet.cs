@@ -53,11 +53,12 @@ namespace Sequencing
 
         private void LayoutFragments()
         {
-            // The first fragment laid out claims all messages in its operands, including those
-            // inside fragments nested in it, so this order decides ownership.
-            foreach (KeyValuePair<int, DiagramItem> entry in entries.EnumerateReversed())
+            // The first fragment laid out claims all messages in its operands, so fragments are
+            // laid out bottom first: a nested fragment, whose top is below its holder's, claims its
+            // own messages before the holder claims it.
+            foreach (DiagramItem item in this)
             {
-                CombinedFragment fragment = entry.Value as CombinedFragment;
+                CombinedFragment fragment = item as CombinedFragment;
                 if (fragment != null)
                 {
                     fragment.LayoutOperands(this);

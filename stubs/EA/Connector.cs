@@ -110,13 +110,28 @@ namespace EA
 
         public string StyleEx => row.Text("StyleEx");
 
-        public int StartPointX => row.Int("PtStartX");
+        /// <summary>
+        /// A sequence message on its diagram runs level from the centre of its sender's object to the
+        /// centre of its receiver's, at y = -(100 + 40 * SequenceNo); other connectors give the stored
+        /// points.
+        /// </summary>
+        public int StartPointX => IsDrawnMessage ? CentreX(ClientID) : row.Int("PtStartX");
 
-        public int StartPointY => row.Int("PtStartY");
+        public int StartPointY => IsDrawnMessage ? MessageY : row.Int("PtStartY");
 
-        public int EndPointX => row.Int("PtEndX");
+        public int EndPointX => IsDrawnMessage ? CentreX(SupplierID) : row.Int("PtEndX");
 
-        public int EndPointY => row.Int("PtEndY");
+        public int EndPointY => IsDrawnMessage ? MessageY : row.Int("PtEndY");
+
+        private bool IsDrawnMessage => Type == "Sequence" && DiagramID != 0;
+
+        private int MessageY => -(100 + 40 * SequenceNo);
+
+        private int CentreX(int elementId)
+        {
+            return Sql.Int(row.Repository.Scalar("SELECT (RectLeft + RectRight) / 2 FROM t_diagramobjects WHERE Diagram_ID = @p0 AND Object_ID = @p1",
+                DiagramID, elementId));
+        }
 
         /// <summary>
         /// The first stereotype's name.
@@ -176,10 +191,19 @@ namespace EA
         public Collection Properties => new Collection(() => new object[] { new Property("IsReturn", row, "PDATA4") });
 
         /// <summary>
-        /// Stores the connector and adds links on the diagrams that show both of its ends.
+        /// Stores the connector and adds links on the diagrams that show both of its ends; refused when
+        /// an end is no element.
         /// </summary>
         public bool Update()
         {
+            foreach (int end in new[] { ClientID, SupplierID })
+            {
+                if (row.Repository.FindElement(end) == null)
+                {
+                    row.Error = $"There is no element with ID {end}.";
+                    return false;
+                }
+            }
             bool saved = row.Save(connection =>
             {
                 if (stereotypes != null)

@@ -7,7 +7,8 @@ namespace EA
 {
     /// <summary>
     /// A t_diagram row. A qualified type such as "SysML1.4::Requirement" is stored as a Logical
-    /// diagram with "MDGDgm=SysML1.4::Requirement;" in StyleEx, which MetaType reads back.
+    /// diagram with "MDGDgm=SysML1.4::Requirement;" in StyleEx, which MetaType reads back; a new
+    /// diagram of an unknown type is refused.
     /// </summary>
     public class Diagram : IStored
     {
@@ -31,11 +32,24 @@ namespace EA
                 row.Set("Diagram_Type", "Logical");
                 row.Set("StyleEx", "MDGDgm=" + type + ";");
             }
-            else
+            else if (Types.Contains(type))
             {
                 row.Set("Diagram_Type", type);
             }
+            else
+            {
+                throw new ArgumentException($"\"{type}\" is not a diagram type.");
+            }
         }
+
+        /// <summary>
+        /// The built-in diagram types; any other type without "::" is refused.
+        /// </summary>
+        private static readonly string[] Types =
+        {
+            "Activity", "Analysis", "Collaboration", "Component", "CompositeStructure", "Custom", "Deployment",
+            "InteractionOverview", "Logical", "Object", "Package", "Sequence", "Statechart", "Timing", "Use Case",
+        };
 
         Row IStored.Row => row;
 

@@ -98,7 +98,8 @@ namespace EA
         }
 
         /// <summary>
-        /// Writes a blank (white) PNG as large as the diagram's content, at least 1 x 1.
+        /// Writes a blank (white) PNG as large as the diagram's content, at least 1 x 1. The host draws
+        /// only open diagrams, so the diagram is opened and left open.
         /// </summary>
         public bool PutDiagramImageToFile(string diagramGuid, string fileName, int type)
         {
@@ -110,6 +111,7 @@ namespace EA
                     error = $"There is no diagram with GUID {diagramGuid}.";
                     return false;
                 }
+                repository.OpenDiagram(diagramId);
                 Dictionary<string, object> bounds = repository.Query(
                     "SELECT MIN(RectLeft) AS L, MAX(RectRight) AS R, MIN(RectBottom) AS B, MAX(RectTop) AS T " +
                     "FROM t_diagramobjects WHERE Diagram_ID = @p0", diagramId)[0];
