@@ -165,10 +165,6 @@ namespace ModelQueries
         }
 
         /// <summary>
-        /// The whole lookup fails with NothingFound as soon as one guid has no match; partial
-        /// results are not returned.
-        /// </summary>
-        /// <summary>
         /// Each item is deleted on its own through ModelDeleter; a failure is reported with the
         /// pending error and the rest still run.
         /// </summary>
@@ -191,6 +187,10 @@ namespace ModelQueries
             return report.ToJson();
         }
 
+        /// <summary>
+        /// The whole lookup fails with NoMatchingItem as soon as one guid has no match; partial
+        /// results are not returned.
+        /// </summary>
         private static string FindByGuid(JsonRequest request)
         {
             JsonObject result = new JsonObject();

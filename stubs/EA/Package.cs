@@ -113,6 +113,15 @@ namespace EA
             bool saved = row.Save(connection =>
             {
                 string id = PackageID.ToString(CultureInfo.InvariantCulture);
+                // The package tree has no cycles: a package cannot be moved under one of its own packages.
+                for (int parent = ParentID; !isNew && parent != 0;
+                    parent = Sql.Int(Sql.Scalar(connection, "SELECT Parent_ID FROM t_package WHERE Package_ID = @p0", parent)))
+                {
+                    if (parent == PackageID)
+                    {
+                        throw new InvalidOperationException("A package cannot be moved under one of its own packages.");
+                    }
+                }
                 if (isNew)
                 {
                     Sql.Execute(connection,
