@@ -6,24 +6,20 @@ namespace EA
     /// Width IsBold, SequenceNo SeqNo, MiscData[i] PDATA(i+1). TransitionEvent,
     /// TransitionGuard and TransitionAction are PDATA1 to PDATA3.
     /// </summary>
-    public class Connector : IStored
+    public class Connector : RowObject
     {
-        private readonly Row row;
         private string stereotypes;
         private Collection taggedValues;
 
-        internal Connector(Row row)
-        {
-            this.row = row;
-        }
+        internal Connector(Row row) : base(row) { }
 
         /// <summary>
         /// A qualified type such as "SysML1.4::Satisfy" is stored as its base type with the qualified
         /// name as stereotype.
         /// </summary>
         internal Connector(Repository repository, int clientId, string name, string type)
+            : base(new Row(repository, "t_connector"))
         {
-            row = new Row(repository, "t_connector");
             row.Set("Start_Object_ID", clientId);
             row.Set("Name", name);
             if (type.Contains("::"))
@@ -36,8 +32,6 @@ namespace EA
                 row.Set("Connector_Type", type);
             }
         }
-
-        Row IStored.Row => row;
 
         public int ConnectorID => row.Id;
 
@@ -194,7 +188,7 @@ namespace EA
         /// Stores the connector and adds links on the diagrams that show both of its ends; refused when
         /// an end is no element.
         /// </summary>
-        public bool Update()
+        public override bool Update()
         {
             foreach (int end in new[] { ClientID, SupplierID })
             {
@@ -217,11 +211,6 @@ namespace EA
                 stereotypes = null;
             }
             return saved;
-        }
-
-        public string GetLastError()
-        {
-            return row.Error;
         }
     }
 
@@ -283,50 +272,14 @@ namespace EA
     }
 
     /// <summary>
-    /// A t_connectortag row: Name is the Property column, ElementID the connector.
+    /// A t_connectortag row: ElementID is the connector.
     /// </summary>
-    public class ConnectorTag : IStored
+    public class ConnectorTag : Tag
     {
-        private readonly Row row;
-
-        internal ConnectorTag(Row row)
-        {
-            this.row = row;
-        }
+        internal ConnectorTag(Row row) : base(row) { }
 
         internal ConnectorTag(Repository repository, int connectorId, string name, string value)
-        {
-            row = new Row(repository, "t_connectortag");
-            row.Set("ElementID", connectorId);
-            row.Set("Property", name);
-            row.Set("VALUE", value);
-        }
-
-        Row IStored.Row => row;
-
-        public string Name => row.Text("Property");
-
-        public string Value
-        {
-            get => row.Text("VALUE");
-            set => row.Set("VALUE", value);
-        }
-
-        public string Notes
-        {
-            get => row.Text("NOTES");
-            set => row.Set("NOTES", value);
-        }
-
-        public bool Update()
-        {
-            return row.Save();
-        }
-
-        public string GetLastError()
-        {
-            return row.Error;
-        }
+            : base(repository, "t_connectortag", "ElementID", connectorId, name, value) { }
     }
 
     /// <summary>

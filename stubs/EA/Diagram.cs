@@ -10,20 +10,16 @@ namespace EA
     /// diagram with "MDGDgm=SysML1.4::Requirement;" in StyleEx, which MetaType reads back; a new
     /// diagram of an unknown type is refused.
     /// </summary>
-    public class Diagram : IStored
+    public class Diagram : RowObject
     {
-        private readonly Row row;
         private Collection diagramObjects;
         private Collection diagramLinks;
 
-        internal Diagram(Row row)
-        {
-            this.row = row;
-        }
+        internal Diagram(Row row) : base(row) { }
 
         internal Diagram(Repository repository, int packageId, int parentId, string name, string type)
+            : base(new Row(repository, "t_diagram"))
         {
-            row = new Row(repository, "t_diagram");
             row.Set("Package_ID", packageId);
             row.Set("ParentID", parentId);
             row.Set("Name", name);
@@ -50,8 +46,6 @@ namespace EA
             "Activity", "Analysis", "Collaboration", "Component", "CompositeStructure", "Custom", "Deployment",
             "InteractionOverview", "Logical", "Object", "Package", "Sequence", "Statechart", "Timing", "Use Case",
         };
-
-        Row IStored.Row => row;
 
         public int DiagramID => row.Id;
 
@@ -151,38 +145,21 @@ namespace EA
             }
             return true;
         }
-
-        public bool Update()
-        {
-            return row.Save();
-        }
-
-        public string GetLastError()
-        {
-            return row.Error;
-        }
     }
 
     /// <summary>
     /// A t_diagramobjects row; y grows negative downwards, so top is above bottom. The colours and the
     /// border width are the LCol, BFol, BCol and LWth entries of Style, -1 when absent.
     /// </summary>
-    public class DiagramObject : IStored
+    public class DiagramObject : RowObject
     {
-        private readonly Row row;
-
-        internal DiagramObject(Row row)
-        {
-            this.row = row;
-        }
+        internal DiagramObject(Row row) : base(row) { }
 
         internal DiagramObject(Repository repository, int diagramId)
+            : base(new Row(repository, "t_diagramobjects"))
         {
-            row = new Row(repository, "t_diagramobjects");
             row.Set("Diagram_ID", diagramId);
         }
-
-        Row IStored.Row => row;
 
         public int ElementID
         {
@@ -253,14 +230,9 @@ namespace EA
         /// <summary>
         /// Stores the object and adds links for the connectors that now have both ends on the diagram.
         /// </summary>
-        public bool Update()
+        public override bool Update()
         {
             return row.Save(connection => DiagramLink.AddMissing(connection, 0, row.Int("Diagram_ID")));
-        }
-
-        public string GetLastError()
-        {
-            return row.Error;
         }
 
         private int GetStyleValue(string key)
@@ -281,22 +253,15 @@ namespace EA
     /// <summary>
     /// A t_diagramlinks row: how a connector is drawn on one diagram.
     /// </summary>
-    public class DiagramLink : IStored
+    public class DiagramLink : RowObject
     {
-        private readonly Row row;
-
-        internal DiagramLink(Row row)
-        {
-            this.row = row;
-        }
+        internal DiagramLink(Row row) : base(row) { }
 
         internal DiagramLink(Repository repository, int diagramId)
+            : base(new Row(repository, "t_diagramlinks"))
         {
-            row = new Row(repository, "t_diagramlinks");
             row.Set("DiagramID", diagramId);
         }
-
-        Row IStored.Row => row;
 
         public int ConnectorID
         {
@@ -338,16 +303,6 @@ namespace EA
         {
             get => row.Int("LineWidth");
             set => row.Set("LineWidth", value);
-        }
-
-        public bool Update()
-        {
-            return row.Save();
-        }
-
-        public string GetLastError()
-        {
-            return row.Error;
         }
 
         /// <summary>

@@ -11,9 +11,8 @@ namespace EA
     /// A t_object row. Notes is the Note column, Subtype NType, ClassifierID Classifier, MiscData[i]
     /// PDATA(i+1); PropertyType is the element whose ea_guid PDATA1 holds.
     /// </summary>
-    public class Element : IStored
+    public class Element : RowObject
     {
-        private readonly Row row;
         private string stereotypes;
         private Collection elements;
         private Collection diagrams;
@@ -24,18 +23,15 @@ namespace EA
         private Collection customProperties;
         private Collection partitions;
 
-        internal Element(Row row)
-        {
-            this.row = row;
-        }
+        internal Element(Row row) : base(row) { }
 
         /// <summary>
         /// A qualified type such as "BPMN2.0::Activity" is stored as its base type with the qualified
         /// name as stereotype.
         /// </summary>
         internal Element(Repository repository, int packageId, int parentId, string name, string type)
+            : base(new Row(repository, "t_object"))
         {
-            row = new Row(repository, "t_object");
             row.Set("Package_ID", packageId);
             row.Set("ParentID", parentId);
             row.Set("Name", name);
@@ -49,8 +45,6 @@ namespace EA
                 row.Set("Object_Type", type);
             }
         }
-
-        Row IStored.Row => row;
 
         public int ElementID => row.Id;
 
@@ -299,7 +293,7 @@ namespace EA
             return row.Repository.FindElement(row.Repository.CopyRows("t_object", ElementID));
         }
 
-        public bool Update()
+        public override bool Update()
         {
             List<CustomProperty> properties = ChangedCustomProperties();
             bool saved = row.Save(connection =>
@@ -319,11 +313,6 @@ namespace EA
                 properties?.ForEach(p => p.Changed = false);
             }
             return saved;
-        }
-
-        public string GetLastError()
-        {
-            return row.Error;
         }
 
         /// <summary>
@@ -346,50 +335,14 @@ namespace EA
     }
 
     /// <summary>
-    /// A t_objectproperties row: Name is the Property column.
+    /// A t_objectproperties row: Object_ID is the element.
     /// </summary>
-    public class TaggedValue : IStored
+    public class TaggedValue : Tag
     {
-        private readonly Row row;
-
-        internal TaggedValue(Row row)
-        {
-            this.row = row;
-        }
+        internal TaggedValue(Row row) : base(row) { }
 
         internal TaggedValue(Repository repository, int elementId, string name, string value)
-        {
-            row = new Row(repository, "t_objectproperties");
-            row.Set("Object_ID", elementId);
-            row.Set("Property", name);
-            row.Set("Value", value);
-        }
-
-        Row IStored.Row => row;
-
-        public string Name => row.Text("Property");
-
-        public string Value
-        {
-            get => row.Text("Value");
-            set => row.Set("Value", value);
-        }
-
-        public string Notes
-        {
-            get => row.Text("Notes");
-            set => row.Set("Notes", value);
-        }
-
-        public bool Update()
-        {
-            return row.Save();
-        }
-
-        public string GetLastError()
-        {
-            return row.Error;
-        }
+            : base(repository, "t_objectproperties", "Object_ID", elementId, name, value) { }
     }
 
     /// <summary>

@@ -9,7 +9,7 @@ namespace EA
     /// A t_package row. Its t_object row (Object_Type 'Package', PDATA1 = Package_ID, the same ea_guid,
     /// Package_ID = the parent package) is written with it and is what Element answers.
     /// </summary>
-    public class Package : IStored
+    public class Package : RowObject
     {
         /// <summary>
         /// t_package columns mirrored on the package's t_object row.
@@ -21,25 +21,19 @@ namespace EA
             ("Parent_ID", "Package_ID"),
         };
 
-        private readonly Row row;
         private string stereotypes;
         private Collection packages;
         private Collection elements;
         private Collection diagrams;
 
-        internal Package(Row row)
-        {
-            this.row = row;
-        }
+        internal Package(Row row) : base(row) { }
 
         internal Package(Repository repository, int parentId, string name)
+            : base(new Row(repository, "t_package"))
         {
-            row = new Row(repository, "t_package");
             row.Set("Parent_ID", parentId);
             row.Set("Name", name);
         }
-
-        Row IStored.Row => row;
 
         public int PackageID => row.Id;
 
@@ -107,7 +101,7 @@ namespace EA
             return row.Repository.FindPackage(row.Repository.CopyRows("t_package", PackageID));
         }
 
-        public bool Update()
+        public override bool Update()
         {
             bool isNew = PackageID == 0;
             bool saved = row.Save(connection =>
@@ -147,11 +141,6 @@ namespace EA
                 stereotypes = null;
             }
             return saved;
-        }
-
-        public string GetLastError()
-        {
-            return row.Error;
         }
 
         private static void UpdateElement(SQLiteConnection connection, string column, object value, string packageId)

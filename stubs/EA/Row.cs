@@ -1,4 +1,4 @@
-// Stand-in for EA's automation API: SQL helpers and the table row behind each model object.
+// Stand-in for EA's automation API: SQL helpers, the table row behind each model object, and RowObject, the base of those objects.
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
@@ -96,6 +96,32 @@ namespace EA
     internal interface IStored
     {
         Row Row { get; }
+    }
+
+    /// <summary>
+    /// A model object kept in one table row: Update stores the row, GetLastError tells why the last
+    /// write failed.
+    /// </summary>
+    public abstract class RowObject : IStored
+    {
+        private protected readonly Row row;
+
+        private protected RowObject(Row row)
+        {
+            this.row = row;
+        }
+
+        Row IStored.Row => row;
+
+        public virtual bool Update()
+        {
+            return row.Save();
+        }
+
+        public string GetLastError()
+        {
+            return row.Error;
+        }
     }
 
     /// <summary>

@@ -7,7 +7,7 @@ namespace EA
     /// <summary>
     /// One model table: its key column, and whether rows get an ea_guid and creation/modification dates.
     /// </summary>
-    internal sealed class TableInfo
+    internal sealed record TableInfo(string Name, string Key, bool HasGuid, bool HasDates)
     {
         /// <summary>
         /// Every model table, owners before the rows they own, so copies can map keys in one pass.
@@ -32,22 +32,6 @@ namespace EA
             new TableInfo("t_xref", "XrefID", false, false),
         };
 
-        private TableInfo(string name, string key, bool hasGuid, bool hasDates)
-        {
-            Name = name;
-            Key = key;
-            HasGuid = hasGuid;
-            HasDates = hasDates;
-        }
-
-        public string Name { get; }
-
-        public string Key { get; }
-
-        public bool HasGuid { get; }
-
-        public bool HasDates { get; }
-
         public static TableInfo Get(string name)
         {
             return All.First(table => string.Equals(table.Name, name, StringComparison.OrdinalIgnoreCase));
@@ -68,7 +52,7 @@ namespace EA
     /// <summary>
     /// A column of Table holding a key of Target.
     /// </summary>
-    internal sealed class Reference
+    internal sealed record Reference(string Table, string Column, string Target, ReferenceKind Kind)
     {
         public static readonly Reference[] All =
         {
@@ -96,22 +80,6 @@ namespace EA
             new Reference("t_diagramlinks", "DiagramID", "t_diagram", ReferenceKind.Owner),
             new Reference("t_diagramlinks", "ConnectorID", "t_connector", ReferenceKind.Attached),
         };
-
-        private Reference(string table, string column, string target, ReferenceKind kind)
-        {
-            Table = table;
-            Column = column;
-            Target = target;
-            Kind = kind;
-        }
-
-        public string Table { get; }
-
-        public string Column { get; }
-
-        public string Target { get; }
-
-        public ReferenceKind Kind { get; }
     }
 
     internal static class Schema
