@@ -9,7 +9,7 @@ namespace ModelQueries
         /// <summary>
         /// Works in two passes. Commands that may run without a target element, or that take lists
         /// of ids, are handled first. Everything else needs a valid "elementID", or it fails with
-        /// NO_ELEMENT before the second switch runs.
+        /// InvalidElementId before the second switch runs.
         /// </summary>
         public static string HandleElement(JsonRequest json)
         {
@@ -127,7 +127,7 @@ namespace ModelQueries
 
         /// <summary>
         /// Returns null both when the key is missing and when the folder does not exist, so callers
-        /// report one INVALID_PARAMETER for either case.
+        /// report one PathInvalid for either case.
         /// </summary>
         private static string GetExistingFolder(JsonRequest json, string key)
         {
@@ -292,7 +292,7 @@ namespace ModelQueries
                     return ErrorMessages.ErrorCode.InvalidPackageId;
                 }
                 // Elements cannot be created directly under a model root package, so that case
-                // returns IS_MODEL.
+                // returns RootPackageContentForbidden.
                 if (owner.OwningPackage.IsModelPackage())
                 {
                     return ErrorMessages.ErrorCode.RootPackageContentForbidden;
@@ -311,8 +311,8 @@ namespace ModelQueries
 
         /// <summary>
         /// With an owning element, an existing child matching name and type is looked up rather
-        /// than created. If none matches, the result is ELEMENT_NOT_FOUND. A new element is made
-        /// only when just a package is given, and with no owner at all the result is NO_PACKAGE.
+        /// than created. If none matches, the result is InvalidElementId. A new element is made
+        /// only when just a package is given, and with no owner at all the result is InvalidPackageId.
         /// </summary>
         private static ModelElement CreateNewElement(string name, string type, OwnerLookup paramSet, ResultReport report)
         {

@@ -19,7 +19,7 @@ namespace ModelQueries
             try
             {
                 // Type names are matched exactly and case-sensitively; any other string falls
-                // through to the UnknownItemType error below.
+                // through to the UnsupportedType error below.
                 switch (type)
                 {
                     case "Package":
@@ -133,7 +133,7 @@ namespace ModelQueries
 
                 // A diagram with a non-zero ParentID is owned by an element and sits in that
                 // element's Diagrams; otherwise it sits in its package's Diagrams. A missing owner
-                // gives null through the ?. and is reported as DiagramNotFound.
+                // gives null through the ?. and is reported as InvalidDiagramId.
                 EA.Collection diagrams = ((diagram.ParentID != 0) ? RepositoryLookup.FindElement(diagram.ParentID)?.Diagrams : RepositoryLookup.FindPackage(diagram.PackageID)?.Diagrams);
                 if (diagrams == null)
                 {

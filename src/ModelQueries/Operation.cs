@@ -408,7 +408,7 @@ internal class Operation
 			if (!this.method.Update())
 			{
 				// The repository's last error text is logged and passed to ErrorMessages, with
-				// BAD_TABLE as the other code.
+				// UpdateFailed as the other code.
 				Logger.WriteError("Operation.Update", this.method.GetLastError());
 				ErrorMessages.SetErrorOrDefault(this.method.GetLastError(), ErrorMessages.ErrorCode.UpdateFailed);
 				return false;

@@ -12,7 +12,7 @@ namespace ModelQueries
         /// </summary>
         public static string Execute(JsonRequest request)
         {
-            // Unknown commands are logged and answered with a NotImplemented error instead of
+            // Unknown commands are logged and answered with a ToolNotImplemented error instead of
             // throwing.
             string cmd = request.GetCommand();
             switch (cmd)

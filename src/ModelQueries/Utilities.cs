@@ -179,7 +179,7 @@ namespace ModelQueries
                     case "Package.Create":
                         return CreateOrUpdate(request);
                     // These three commands share the package lookup below and fail with
-                    // PackageNotFound before any action.
+                    // InvalidPackageId before any action.
                     case "Package.Clone":
                     case "Package.CreateBaseline":
                     case "Package.ApplyBaseline":
