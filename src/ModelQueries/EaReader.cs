@@ -38,7 +38,7 @@ namespace ModelQueries
         }
 
         /// <summary>
-        /// Every failure is turned into a ErrorOccurred error string, so no exception ever
+        /// Every failure is turned into an ErrorOccurred error string, so no exception ever
         /// reaches the caller. The error is cleared before it is set, so only this exception is
         /// reported.
         /// </summary>

@@ -19,12 +19,8 @@ namespace ModelQueries
             }
         }
 
-        /// <summary>
-        /// Entries without a package are left out.
-        /// </summary>
         public void AddPackage(PackageEntry package)
         {
-            if (package == null || !package.HasData()) return;
             Add(package);
         }
 

@@ -53,14 +53,14 @@ namespace Sequencing
                     var operand = new InteractionOperand(partition.Name);
                     operand.Extent.CopyFrom(Frame);
                     // A single partition keeps the full frame. Otherwise each band starts below
-                    // the earlier sizes: Top -100 with sizes 80 and 120 gives bands -100..-180 and
-                    // -180..-300.
+                    // the earlier sizes and the last one runs to the frame's bottom: Top -100,
+                    // Bottom -300 with sizes 80 and 40 gives bands -100..-180 and -180..-300.
                     if (element.Partitions.Count > 1)
                     {
                         var height = partition.Size;
-                        if (element.Partitions.Count == index)
+                        if (element.Partitions.Count == index + 1)
                         {
-                            height = -Frame.Bottom - offset;
+                            height = Frame.Top - offset - Frame.Bottom;
                         }
                         operand.Extent.Shift(offset, height);
                     }

@@ -335,22 +335,28 @@ namespace EA
 
         /// <summary>
         /// Deletes the row and the rows that belong to it; removing an element from a diagram also drops
-        /// the diagram's links that lost an end.
+        /// the diagram's links that lost an end, and a deleted diagram that is open is closed.
         /// </summary>
         internal void DeleteRows(string table, long key)
         {
+            RowSet rows;
             using (SQLiteConnection connection = Connect())
             using (SQLiteTransaction transaction = connection.BeginTransaction())
             {
                 int diagramId = (table == "t_diagramobjects")
                     ? Sql.Int(Sql.Scalar(connection, "SELECT Diagram_ID FROM t_diagramobjects WHERE Instance_ID = @p0", key))
                     : 0;
-                ModelRows.Delete(connection, ModelRows.Collect(connection, table, key));
+                rows = ModelRows.Collect(connection, table, key);
+                ModelRows.Delete(connection, rows);
                 if (diagramId != 0)
                 {
                     DiagramLink.RemoveStale(connection, diagramId);
                 }
                 transaction.Commit();
+            }
+            foreach (object diagram in rows.Keys("t_diagram"))
+            {
+                CloseDiagram(Sql.Int(diagram));
             }
         }
 

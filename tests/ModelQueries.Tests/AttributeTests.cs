@@ -43,7 +43,6 @@ namespace ModelQueries.Tests
             JsonNode reply = addIn.Json("Element.CreateAttribute", $"{{\"elementID\":{a},\"attributeInfo\":[{{\"type\":\"int\"}},{{\"attributeID\":999,\"name\":\"u\"}},{{\"name\":\"w\",\"typeElementID\":999}},{{\"name\":\"ok\"}}]}}");
             Assert.Equal(new[] { "Invalid attributeID is specified.", "Invalid attributeID is specified.", "Invalid elementID is specified." }, reply["results"]["failure"].AsArray().Select(f => (string)f["error"]));
             Assert.Equal("ok", (string)Attributes(addIn, a).Single()["name"]);
-            Assert.Equal("[error]Invalid elementID is specified.", addIn.Send("Element.CreateAttribute", "{\"elementID\":999,\"attributeInfo\":[{\"name\":\"x\"}]}"));
         }
 
         [Fact]

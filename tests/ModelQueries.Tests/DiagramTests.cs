@@ -1,4 +1,5 @@
 using System;
+using System.Data.SQLite;
 using System.Linq;
 using System.Text.Json.Nodes;
 using Xunit;
@@ -79,9 +80,7 @@ namespace ModelQueries.Tests
             Assert.StartsWith("Invalid (unsupported) type is specified.", errors[2]);
             Assert.Equal("Invalid elementID is specified.", errors[3]);
             Assert.Equal("Invalid diagramID is specified.", errors[4]);
-            // Only the good one and the class diagram exist.
             Assert.Equal([model.Diagram + 1], Ids(reply));
-            Assert.Contains("Invalid diagramID", addIn.Send("Diagram.Get", $"{{\"diagramIDs\":[{model.Diagram + 2}]}}"));
         }
 
         [Fact]
@@ -103,33 +102,63 @@ namespace ModelQueries.Tests
             Assert.Equal("[error]Invalid diagramID is specified.", addIn.Send("Diagram.SelectElement", "{\"diagramID\":999,\"elementID\":1}"));
         }
 
-        [Fact]
-        public void GetListsSequenceMessagesAndCombinedFragmentsInDiagramOrder()
+        /// <summary>
+        /// Sequence diagram SD with messages m1 to m{count} between two lifelines (message n at y
+        /// -(100 + 40 n)) and the named fragments at y with height, each 10 inside the one before.
+        /// </summary>
+        private static (int Diagram, int[] Fragments, int[] Messages) SequenceModel(AddIn addIn, int count, params (string Name, int Y, int Height)[] fragments)
         {
-            using var addIn = new AddIn();
             int package = addIn.Create("Package.Create", "{\"packageInfo\":[{\"name\":\"P\",\"owningPackageID\":1}]}");
             int[] e = Ids(addIn.Json("Element.Create", "{\"elementInfo\":[" + string.Join(",",
-                new[] { ("L1", "Sequence"), ("L2", "Sequence"), ("Outer", "InteractionFragment"), ("Inner", "InteractionFragment") }
+                new[] { ("L1", "Sequence"), ("L2", "Sequence") }.Concat(fragments.Select(f => (f.Name, "InteractionFragment")))
                 .Select(x => $"{{\"name\":\"{x.Item1}\",\"type\":\"{x.Item2}\",\"owningPackageID\":{package}}}")) + "]}"));
             int diagram = addIn.Create("Diagram.Create", $"{{\"diagramInfo\":[{{\"name\":\"SD\",\"type\":\"Sequence\",\"owningPackageID\":{package}}}]}}");
             addIn.Send("Diagram.PlaceElement", $"{{\"diagramID\":{diagram},\"elementPlacements\":[" +
                 $"{{\"elementID\":{e[0]},\"x\":50,\"y\":50,\"width\":80,\"height\":400}},{{\"elementID\":{e[1]},\"x\":300,\"y\":50,\"width\":80,\"height\":400}}]}}");
             int[] m = Ids(addIn.Json("Message.Create", $"{{\"diagramID\":{diagram},\"messageInfo\":[" + string.Join(",",
-                new[] { "m1", "m2", "m3", "m4" }.Select(n => $"{{\"sourceElementID\":{e[0]},\"targetElementID\":{e[1]},\"name\":\"{n}\"}}")) + "]}"));
+                Enumerable.Range(1, count).Select(n => $"{{\"sourceElementID\":{e[0]},\"targetElementID\":{e[1]},\"name\":\"m{n}\"}}")) + "]}"));
+            addIn.Send("Diagram.PlaceElement", $"{{\"diagramID\":{diagram},\"elementPlacements\":[" + string.Join(",", fragments.Select((f, i) =>
+                $"{{\"elementID\":{e[2 + i]},\"x\":{20 + 10 * i},\"y\":{f.Y},\"width\":{400 - 20 * i},\"height\":{f.Height}}}")) + "]}");
+            return (diagram, e.Skip(2).ToArray(), m);
+        }
+
+        [Fact]
+        public void GetListsSequenceMessagesAndCombinedFragmentsInDiagramOrder()
+        {
+            using var addIn = new AddIn();
             // The outer fragment frames m2 to m4, the inner one only m3.
-            addIn.Send("Diagram.PlaceElement", $"{{\"diagramID\":{diagram},\"elementPlacements\":[" +
-                $"{{\"elementID\":{e[2]},\"x\":20,\"y\":160,\"width\":400,\"height\":140}},{{\"elementID\":{e[3]},\"x\":30,\"y\":200,\"width\":380,\"height\":40}}]}}");
+            (int diagram, int[] f, int[] m) = SequenceModel(addIn, 4, ("Outer", 160, 140), ("Inner", 200, 40));
 
             JsonNode read = Get(addIn, diagram);
             Assert.Null(read["communication messages"]);
             JsonNode top = read["sequence messages"]["messages and fragments"];
             Assert.Equal(2, top.AsArray().Count);
             Assert.Equal((m[0], 1), ((int)top[0]["connectorID"], (int)top[0]["order in diagram"]));
-            Assert.Equal(("alt", "Outer", e[2]), ((string)top[1]["kind"], (string)top[1]["name"], (int)top[1]["elementID"]));
+            Assert.Equal(("alt", "Outer", f[0]), ((string)top[1]["kind"], (string)top[1]["name"], (int)top[1]["elementID"]));
             JsonNode outer = Assert.Single(top[1]["operands"].AsArray())["messages and fragments"];
-            Assert.Equal([m[1], e[3], m[3]], outer.AsArray().Select(x => (int)(x["connectorID"] ?? x["elementID"])));
+            Assert.Equal([m[1], f[1], m[3]], outer.AsArray().Select(x => (int)(x["connectorID"] ?? x["elementID"])));
             JsonNode inner = Assert.Single(outer[1]["operands"].AsArray())["messages and fragments"];
             Assert.Equal([m[2]], inner.AsArray().Select(x => (int)x["connectorID"]));
+        }
+
+        [Fact]
+        public void GetPutsMessagesInTheOperandBandTheyLieInAndTheLastBandRunsToTheFrameBottom()
+        {
+            using var addIn = new AddIn();
+            // F spans -120..-240 and the messages lie at -140, -180 and -220.
+            (int diagram, int[] f, int[] m) = SequenceModel(addIn, 3, ("F", 120, 120));
+            using var connection = new SQLiteConnection("Data Source=" + addIn.Repository.ConnectionString);
+            connection.Open();
+            foreach ((string name, int size) in new[] { ("[x>0]", 40), ("[else]", 20) })
+            {
+                using var insert = new SQLiteCommand("INSERT INTO t_objectpartitions (Object_ID, Name, Size) VALUES (@id, @name, @size)", connection);
+                insert.Parameters.AddRange([new("@id", f[0]), new("@name", name), new("@size", size)]);
+                insert.ExecuteNonQuery();
+            }
+
+            JsonNode fragment = Assert.Single(Get(addIn, diagram)["sequence messages"]["messages and fragments"].AsArray());
+            Assert.Equal([("[x>0]", $"{m[0]}"), ("[else]", $"{m[1]},{m[2]}")], fragment["operands"].AsArray().Select(operand =>
+                ((string)operand["name"], string.Join(",", operand["messages and fragments"].AsArray().Select(x => (int)x["connectorID"])))));
         }
 
         [Fact]

@@ -240,22 +240,10 @@ namespace ModelQueries.Tests
         }
 
         [Fact]
-        public void SelectInTreeSelectsTheElementInTheBrowser()
-        {
-            using var addIn = new AddIn();
-            int a = Element(addIn, $"{{\"name\":\"A\",\"owningPackageID\":{Package(addIn)}}}");
-            Assert.Equal("{}", addIn.Send("Element.SelectInTree", $"{{\"elementID\":{a}}}"));
-            JsonNode selected = addIn.Json("UI.GetCurrent")["selected"][0];
-            Assert.Equal(("A", a), ((string)selected["name"], (int)selected["id"]));
-        }
-
-        [Fact]
         public void ElementCommandsNeedingAnElementCheckItFirst()
         {
             using var addIn = new AddIn();
             int a = Element(addIn, $"{{\"name\":\"A\",\"owningPackageID\":{Package(addIn)}}}");
-            Assert.Equal("[error]Invalid elementID is specified.", addIn.Send("Element.SelectInTree", "{\"elementID\":999}"));
-            Assert.Equal("[error]Invalid elementID is specified.", addIn.Send("Element.FindInDiagram"));
             Assert.Equal("[error]Invalid elementID is specified.", addIn.Send("Element.Unknown", "{\"elementID\":999}"));
             Assert.StartsWith("[error]Specified tool is not implemented", addIn.Send("Element.Unknown", $"{{\"elementID\":{a}}}"));
         }

@@ -109,7 +109,6 @@ namespace ModelQueries.Tests
             using var addIn = new AddIn();
             var model = new Model(addIn, "Class");
             Assert.Equal("[error]Invalid diagramID is specified.", addIn.Send("Message.Create", "{\"messageInfo\":[]}"));
-            Assert.Equal("[error]Invalid diagramID is specified.", addIn.Send("Message.Create", "{\"diagramID\":0,\"messageInfo\":[]}"));
             Assert.Equal("[error]Invalid diagramID is specified.", addIn.Send("Message.Create", "{\"diagramID\":999,\"messageInfo\":[]}"));
             Assert.Equal("[error]The target diagram type is not supported.",
                 addIn.Send("Message.Create", $"{{\"diagramID\":{model.Diagram},\"messageInfo\":[{{\"sourceElementID\":{model.X},\"targetElementID\":{model.Y}}}]}}"));

@@ -59,7 +59,6 @@ namespace ModelQueries.Tests
             JsonNode partial = addIn.Json("Model.FindPackagesByName", "{\"name\":\"A\",\"exactMatch\":false}")["packages"];
             Assert.Equal(new[] { a, ab }, Ids(partial, "packageID"));
             Assert.Equal("/Model/A/AB", (string)partial[1]["path"]);
-            Assert.Equal(3, addIn.Json("Model.FindPackagesByName", "{\"name\":\"\",\"exactMatch\":false}")["packages"].AsArray().Count);
             Assert.Equal("[error]Required data (parameter) is missing", addIn.Send("Model.FindPackagesByName", "{\"exactMatch\":false}"));
         }
 

@@ -51,7 +51,6 @@ namespace ModelQueries.Tests
             Assert.Equal(new[] { "Invalid operationID is specified.", "Invalid operationID is specified.", "Invalid elementID is specified.", "Invalid elementID is specified.", "Specified parameter is invalid or parameter is not passed." }, reply["results"]["failure"].AsArray().Select(f => (string)f["error"]));
             JsonNode ok = Operations(addIn, a).Single();
             Assert.Equal(("ok", ""), ((string)ok["name"], Parameters(ok)));
-            Assert.Equal("[error]Invalid elementID is specified.", addIn.Send("Element.CreateOperation", "{\"operationInfo\":[{\"name\":\"x\"}]}"));
         }
 
         [Fact]

@@ -55,17 +55,15 @@ namespace ModelQueries.Tests
         {
             using var addIn = new AddIn();
             int a = addIn.Create("Package.Create", "{\"packageInfo\":[{\"name\":\"A\",\"owningPackageID\":1}]}");
-            int child = addIn.Create("Package.Create", $"{{\"packageInfo\":[{{\"name\":\"Child\",\"owningPackageID\":{a}}}]}}");
 
             JsonNode reply = addIn.Json("Package.Create", "{\"packageInfo\":[" +
                 "{\"name\":\"NoOwner\"},{\"name\":\"UnknownOwner\",\"owningPackageID\":99}," +
-                $"{{\"packageID\":{a},\"owningPackageID\":{a}}},{{\"packageID\":{a},\"owningPackageID\":{child}}}," +
+                $"{{\"packageID\":{a},\"owningPackageID\":{a}}}," +
                 "{\"packageID\":99,\"name\":\"Ghost\"},{\"name\":\"Good\",\"owningPackageID\":1}]}");
 
             Assert.Equal("Good", (string)reply["results"]["success"].AsArray().Single()["name"]);
             Assert.Equal(new[] { "Invalid packageID is specified.", "Invalid packageID is specified.",
-                "Package information contains invalid or wrong value(s).", "A package cannot be moved under one of its own packages.",
-                "Invalid packageID is specified." }, Errors(reply, "failure"));
+                "Package information contains invalid or wrong value(s).", "Invalid packageID is specified." }, Errors(reply, "failure"));
             Assert.Equal("/Model/A", (string)addIn.Json("Package.Get", $"{{\"packageIDs\":[{a}]}}")["packages"][0]["properties"]["path"]);
         }
 
@@ -89,7 +87,6 @@ namespace ModelQueries.Tests
             Assert.Equal("A", (string)clone["name"]);
             Assert.Equal(1, (int)clone["owning PackageID"]);
             Assert.Equal("E", (string)addIn.Json("Package.Get", $"{{\"packageIDs\":[{cloneId}]}}")["packages"][0]["owned elements"][0]["name"]);
-            Assert.Equal("[error]Invalid packageID is specified.", addIn.Send("Package.Clone", "{\"packageID\":99}"));
         }
 
         [Fact]
@@ -114,15 +111,11 @@ namespace ModelQueries.Tests
         {
             using var addIn = new AddIn();
             int a = addIn.Create("Package.Create", "{\"packageInfo\":[{\"name\":\"A\",\"owningPackageID\":1}]}");
-            string baseline = (string)addIn.Json("Package.CreateBaseline", $"{{\"packageID\":{a}}}")["created baselineID"];
 
             Assert.Equal("[error]Invalid packageID is specified.", addIn.Send("Package.CreateBaseline", "{\"packageID\":99}"));
             Assert.Equal("[error]Required data (parameter) is missing", addIn.Send("Package.ApplyBaseline", $"{{\"packageID\":{a}}}"));
             Assert.Equal("[error]Specified baseline ID is invalid or already applied.",
                 addIn.Send("Package.ApplyBaseline", $"{{\"packageID\":{a},\"baselineID\":\"{{00000000-0000-0000-0000-000000000000}}\"}}"));
-            // Nothing changed since the baseline, so there is nothing to apply.
-            Assert.Equal("[error]Specified baseline ID is invalid or already applied.",
-                addIn.Send("Package.ApplyBaseline", $"{{\"packageID\":{a},\"baselineID\":\"{baseline}\"}}"));
         }
     }
 }

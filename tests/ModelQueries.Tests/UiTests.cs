@@ -42,8 +42,13 @@ namespace ModelQueries.Tests
             Assert.Equal(new[] { first, second },
                 addIn.Json("UI.OpenedDiagrams")["properties"].AsArray().Select(diagram => (int)diagram["diagramID"]).ToArray());
 
+            // Deleting an open diagram closes it, and the one opened before it is current again.
+            addIn.Send("Model.Delete", $"{{\"itemInfo\":[{{\"type\":\"Diagram\",\"id\":{second}}}]}}");
+            Assert.False(Main.OpenDiagramIds.Contains(second));
+            Assert.Equal(first, (int)addIn.Json("UI.CurrentDiagram")["properties"]["diagramID"]);
+
             addIn.Repository.CloseDiagram(first);
-            Assert.Equal(second, (int)addIn.Json("UI.OpenedDiagrams")["properties"].AsArray().Single()["diagramID"]);
+            Assert.Empty(addIn.Json("UI.OpenedDiagrams")["properties"].AsArray());
         }
 
         [Fact]
