@@ -89,6 +89,7 @@ if (mo.MethodID == id) return new Operation(mo, false);
 return null;
 }
 internal void ResetPositions(MessageOrder array) {
+if (eaCollection == null) return;
 int ix = -1;
 foreach (int id in array) {
 ix++;

@@ -274,7 +274,7 @@ namespace ModelQueries
 
                 List<(int, int)>? bendingPoints = null;
                 // Without a path, null is passed so existing bending points are presumably kept. A
-                // path with points missing x or y places them at 0.
+                // path with points missing x or y places them at 0; a point at 0,0 is left out.
                 if (item.GetString("path") != null)
                 {
                     bendingPoints = [];

@@ -410,7 +410,7 @@ namespace ModelQueries
 
             if (_Diagram.StyleEx.Contains("DLKO=1"))
             {
-                SqlQueryResult db = new SqlQueryResult(string.Format("SELECT c.Connector_ID AS CID FROM t_connector c WHERE NOT EXISTS (SELECT 1 FROM t_diagramlinks dl WHERE dl.DiagramID = {0} AND dl.ConnectorID = c.Connector_ID)", DiagramId));
+                SqlQueryResult db = new SqlQueryResult(string.Format("SELECT c.Connector_ID AS CID FROM t_connector c WHERE NOT EXISTS (SELECT 1 FROM t_diagramlinks dl WHERE dl.DiagramID = {0} AND dl.ConnectorID = c.Connector_ID) AND EXISTS (SELECT 1 FROM t_diagramobjects a, t_diagramobjects b WHERE a.Diagram_ID = {0} AND a.Object_ID = c.Start_Object_ID AND b.Diagram_ID = {0} AND b.Object_ID = c.End_Object_ID)", DiagramId));
                 if (db.HasRows())
                 {
                     IdSet connectorIds = db.GetIntValues();
@@ -597,10 +597,12 @@ namespace ModelQueries
         {
             bool is_temporary = (Main.OpenDiagramIds != null) && !Main.OpenDiagramIds.Contains(DiagramId);
 
-            string fileName = Path.GetTempFileName() + ".png";
+            string tempName = Path.GetTempFileName();
+            string fileName = tempName + ".png";
             EaReader.ActiveRepository.GetProjectInterface().PutDiagramImageToFile(Guid, fileName, 1);
             string base64 = Convert.ToBase64String(File.ReadAllBytes(fileName));
             File.Delete(fileName);
+            File.Delete(tempName);
             if (is_temporary)
             {
                 Close();
@@ -614,7 +616,7 @@ namespace ModelQueries
             {
                 LoadById(DiagramId);
             }
-            return _Diagram.FindElementInDiagram(elementId);
+            return _Diagram != null && _Diagram.FindElementInDiagram(elementId);
         }
 
         internal string PlaceElement(int elementId, int? left, int? top, int? width, int? height, string style)
@@ -1048,7 +1050,7 @@ namespace ModelQueries
                         string p = "";
                         foreach ((int x, int y) in points)
                         {
-                            if (x != 0 && y != 0)
+                            if (x != 0 || y != 0)
                             {
                                 if (reversed)
                                 {

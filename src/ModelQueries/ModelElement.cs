@@ -379,7 +379,7 @@ namespace ModelQueries
                 case "finalstate":
                     this.elementType = "StateNode";
                     this.subtype = 4;
-                    this.metaType = "StateFinal";
+                    this.metaType = this.GetSubtypeMetaType();
                     break;
                 case "diagramgate":
                     this.elementType = "MessageEndpoint";

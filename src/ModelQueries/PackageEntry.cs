@@ -71,8 +71,8 @@ namespace ModelQueries {
         public DiagramInfo? CreateDiagram(string name) {
             if (name == "") { return null; }
             Load(PackageId);
-            // The model root cannot hold diagrams; if the package did not load, package is null
-            // here.
+            if (package == null) { ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidPackageId); return null; }
+            // The model root cannot hold diagrams.
             if (package.IsModel) {
                 Logger.WriteError("Package.CreateDiagram", "Diagrams cannot be created under the root package.");
                 return null;
@@ -104,6 +104,7 @@ namespace ModelQueries {
 
         internal PackageEntry ClonePackage() {
             Load(PackageId);
+            if (package == null) { ErrorMessages.SetError(ErrorMessages.ErrorCode.InvalidPackageId); return null; }
             // Clone copies within the repository; the result is loaded like an existing package
             // and discarded if it has no data.
             var clone = new PackageEntry(package.Clone(), isNew: false);

@@ -103,8 +103,7 @@ namespace ModelQueries
 
             if (NameMap.TryGetValue(guid, out string res))
             {
-                // Trailing CR and LF are trimmed on a cache hit only; a name freshly read from the
-                // database is returned untrimmed.
+                // Trailing CR and LF are trimmed, as on a name freshly read from the database.
                 name = res.Trim('\r', '\n');
                 return true;
             }
@@ -126,7 +125,7 @@ namespace ModelQueries
                     // later lookup by either form skips the query.
                     AddEntry(result.GetText("OID", ""), result.GetText("NM", ""));
                     AddEntry(result.GetText("GID", ""), result.GetText("NM", ""));
-                    name = result.GetText("NM", "");
+                    name = result.GetText("NM", "").Trim('\r', '\n');
                     return true;
                 }
             }

@@ -399,10 +399,12 @@ namespace RALSARO
             try
             {
                 bool reOpen = Main.OpenDiagramIDs != null && !Main.OpenDiagramIDs.Contains(DiagramID);
-                string prevPNG = Path.GetTempFileName() + ".png";
+                string tempName = Path.GetTempFileName();
+                string prevPNG = tempName + ".png";
                 am.sw.GetProjectInterface().PutDiagramImageToFile(mjDiagramGUID, prevPNG, 1);
                 string image = Convert.ToBase64String(File.ReadAllBytes(prevPNG));
                 File.Delete(prevPNG);
+                File.Delete(tempName);
                 if (reOpen) CloseDiagram();
                 return "[image]" + image;
             }
@@ -666,7 +668,7 @@ namespace RALSARO
                 removeArray.Add(item.ReadInt("") ?? 0);
             }
 
-            for (short i = 0; i < mjEADiagram.DiagramObjects.Count; i++)
+            for (short i = (short)(mjEADiagram.DiagramObjects.Count - 1); i >= 0; i--)
             {
                 EA.DiagramObject? diaObject = mjEADiagram.DiagramObjects.GetAt(i);
                 if (removeArray.Contains(diaObject.ElementID))

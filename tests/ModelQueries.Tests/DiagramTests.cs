@@ -96,6 +96,17 @@ namespace ModelQueries.Tests
             Assert.Equal("{\"x\":300,\"y\":20,\"width\":120,\"height\":80}", b["position in the current diagram"].ToJsonString());
             Assert.Equal([model.Association], ConnectorIds(diagram));
             Assert.Equal("Custom", (string)diagram["connectors"][0]["path and style in diagram"]["routingStyle"]);
+            // With the diagram's DLKO=1 option a connector to an element off the diagram stays out.
+            int c = addIn.Create("Element.Create", $"{{\"elementInfo\":[{{\"name\":\"C\",\"type\":\"Class\",\"owningPackageID\":{model.Package}}}]}}");
+            addIn.Send("Connector.Create", $"{{\"connectorInfo\":[{{\"type\":\"Association\",\"sourceEnd\":{{\"relatedElementID\":{model.A}}},\"targetEnd\":{{\"relatedElementID\":{c}}}}}]}}");
+            using (var connection = new SQLiteConnection("Data Source=" + addIn.Repository.ConnectionString))
+            {
+                connection.Open();
+                using var update = new SQLiteCommand("UPDATE t_diagram SET StyleEx = 'DLKO=1;' WHERE Diagram_ID = @id", connection);
+                update.Parameters.AddWithValue("@id", model.Diagram);
+                update.ExecuteNonQuery();
+            }
+            Assert.Equal([model.Association], ConnectorIds(Get(addIn, model.Diagram)));
 
             JsonNode missing = addIn.Json("Diagram.Get", "{\"diagramIDs\":[999]}");
             Assert.Equal([999], Ids(missing, "failure"));
